@@ -12,6 +12,12 @@ using UnityEngine;
 
 namespace LethalBikesAndCarts;
 
+// How a finish fills its texture; Solid has none and only tints.
+internal enum Pattern
+{
+    Solid, Flames, Camo, Zebra, Ladybug, Hazard, Checker, Rainbow, Galaxy, Leopard, Cow, Radioactive, Rust, Hearts,
+}
+
 internal sealed class Finish
 {
     public readonly string Name;

@@ -8,6 +8,7 @@
 using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
+using Unity.Netcode;
 using UnityEngine;
 
 namespace LethalBikesAndCarts

@@ -1,0 +1,33 @@
+// Stands in for BepInEx's logging: ManualLogSource writes "[Level:Source] text" to the console and keeps
+// every line in ManualLogSource.Lines for tests to read (and clear).
+using System;
+using System.Collections.Generic;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+
+    public class ManualLogSource
+    {
+        public static readonly List<string> Lines = new List<string>();
+
+        public string SourceName { get; }
+
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public void Log(LogLevel level, object data)
+        {
+            string line = $"[{level}:{SourceName}] {data}";
+            lock (Lines) Lines.Add(line);
+            Console.WriteLine(line);
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+}

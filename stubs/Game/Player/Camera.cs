@@ -1,0 +1,11 @@
+// Stands in for UnityEngine.Camera: nothing is rendered; the player's gameplay camera is a
+// component whose transform gives the eye position and the look direction.
+namespace UnityEngine
+{
+    public partial class Camera : Behaviour
+    {
+        public float fieldOfView = 66f;
+        public float nearClipPlane = 0.05f;
+        public float farClipPlane = 400f;
+    }
+}

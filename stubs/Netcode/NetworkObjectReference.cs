@@ -1,0 +1,43 @@
+// Stands in for Unity Netcode's NetworkObjectReference: a spawned object's id, looked up again in the
+// host's spawn table. The default value refers to nothing.
+using System;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    public struct NetworkObjectReference : IEquatable<NetworkObjectReference>
+    {
+        private ulong networkObjectId;
+        public ulong NetworkObjectId => networkObjectId;
+
+        public NetworkObjectReference(NetworkObject networkObject)
+        {
+            if (networkObject == null) throw new ArgumentNullException(nameof(networkObject));
+            if (!networkObject.IsSpawned) throw new ArgumentException($"{networkObject.name} must be spawned to be referenced.", nameof(networkObject));
+            networkObjectId = networkObject.NetworkObjectId;
+        }
+
+        public NetworkObjectReference(GameObject gameObject)
+            : this(gameObject == null ? throw new ArgumentNullException(nameof(gameObject))
+                : gameObject.GetComponent<NetworkObject>() ?? throw new ArgumentException($"{gameObject.name} has no NetworkObject.", nameof(gameObject)))
+        {
+        }
+
+        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        {
+            networkObject = null;
+            var manager = networkManager != null ? networkManager : NetworkManager.Singleton;
+            if (manager == null || networkObjectId == 0) return false;
+            if (!manager.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out var found) || found == null) return false;
+            networkObject = found;
+            return true;
+        }
+
+        public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
+        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
+
+        public bool Equals(NetworkObjectReference other) => networkObjectId == other.networkObjectId;
+        public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);
+        public override int GetHashCode() => networkObjectId.GetHashCode();
+    }
+}

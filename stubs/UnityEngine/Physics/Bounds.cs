@@ -1,0 +1,21 @@
+// Stands in for UnityEngine.Bounds: an axis-aligned box (what Collider.bounds returns).
+namespace UnityEngine
+{
+    public partial struct Bounds
+    {
+        private Vector3 m_Center, m_Extents;
+
+        public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
+
+        public Vector3 center { get => m_Center; set => m_Center = value; }
+        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
+        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
+        public Vector3 min => m_Center - m_Extents;
+        public Vector3 max => m_Center + m_Extents;
+
+        public bool Contains(Vector3 p) =>
+            p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+
+        public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
+    }
+}

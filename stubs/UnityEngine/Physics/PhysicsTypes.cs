@@ -1,0 +1,67 @@
+// Stands in for UnityEngine's physics value types: ForceMode, QueryTriggerInteraction, LayerMask,
+// RaycastHit, and ContactPoint / Collision (what an OnCollisionEnter message carries).
+namespace UnityEngine
+{
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+
+    public partial struct LayerMask
+    {
+        private int mask;
+        public int value { get => mask; set => mask = value; }
+        public static implicit operator int(LayerMask m) => m.mask;
+        public static implicit operator LayerMask(int m) => new LayerMask { mask = m };
+    }
+
+    public partial struct RaycastHit
+    {
+        internal Collider hitCollider;
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider => hitCollider;
+        public Rigidbody rigidbody => hitCollider != null ? hitCollider.attachedRigidbody : null;
+        // As Unity: the rigidbody's transform if the collider belongs to one, else the collider's own.
+        public Transform transform
+        {
+            get
+            {
+                if (hitCollider == null) return null;
+                Rigidbody body = hitCollider.attachedRigidbody;
+                return body != null ? body.transform : hitCollider.transform;
+            }
+        }
+    }
+
+    public partial struct ContactPoint
+    {
+        internal Vector3 contactPoint, contactNormal;
+        internal float contactSeparation;
+        internal Collider self, other;
+        public Vector3 point => contactPoint;
+        // Points away from the other collider, towards the one receiving the message.
+        public Vector3 normal => contactNormal;
+        public float separation => contactSeparation;
+        public Collider thisCollider => self;
+        public Collider otherCollider => other;
+    }
+
+    // Seen from one side of a contact: every member describes the OTHER collider.
+    public partial class Collision
+    {
+        internal Collider otherCollider;
+        internal Vector3 relVelocity, totalImpulse;
+        internal ContactPoint[] contactPoints = new ContactPoint[0];
+
+        public Collider collider => otherCollider;
+        public GameObject gameObject => otherCollider != null ? otherCollider.gameObject : null;
+        public Transform transform => rigidbody != null ? rigidbody.transform : otherCollider != null ? otherCollider.transform : null;
+        public Rigidbody rigidbody => otherCollider != null ? otherCollider.attachedRigidbody : null;
+        public Vector3 relativeVelocity => relVelocity;
+        public Vector3 impulse => totalImpulse;
+        public int contactCount => contactPoints.Length;
+        public ContactPoint[] contacts => (ContactPoint[])contactPoints.Clone();
+        public ContactPoint GetContact(int index) => contactPoints[index];
+    }
+}
