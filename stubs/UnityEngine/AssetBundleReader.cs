@@ -63,8 +63,6 @@ namespace UnityEngine
             }
         }
 
-        public IEnumerable<string> Names => assets.Keys;
-
         // Builds (once) and returns the named asset if it is of the wanted type. Everything made here is an asset.
         public Object Load(string name, Type wanted)
         {
@@ -101,8 +99,10 @@ namespace UnityEngine
                 SetMembers(so, e, null, "type");
                 return so;
             }
-            catch (InvalidDataException error) when (!error.Message.StartsWith("Bundle"))
+            catch (Exception error)
             {
+                built.Remove(name);   // no half-built asset stays behind
+                if (error is InvalidDataException && error.Message.StartsWith("Bundle")) throw;
                 throw new InvalidDataException($"Bundle asset '{name}': {error.Message}", error);
             }
         }

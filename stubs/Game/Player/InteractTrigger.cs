@@ -69,11 +69,15 @@ public partial class InteractTrigger : MonoBehaviour
         if (player.playerBodyAnimator != null && !string.IsNullOrEmpty(animationString))
             player.playerBodyAnimator.SetTrigger(animationString);
 
-        onInteractEarly?.Invoke(player);
+        // The player's own client runs onInteractEarly and onInteract; other clients only see
+        // onInteractEarlyOtherClients.
+        bool local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController == player : player.IsOwner;
+        if (local) onInteractEarly?.Invoke(player);
+        else onInteractEarlyOtherClients?.Invoke(player);
         if (player.currentTriggerInAnimationWith != this) return;   // cancelled meanwhile
 
         player.MoveToTriggerNode(this);
-        onInteract?.Invoke(player);
+        if (local) onInteract?.Invoke(player);
     }
 
     // Ends the special animation of the player in it (PlayerControllerB.CancelSpecialTriggerAnimations).

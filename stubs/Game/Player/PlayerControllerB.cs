@@ -133,6 +133,7 @@ namespace GameNetcodeStuff
             inSpecialInteractAnimation = false;
             inVehicleAnimation = false;
             currentTriggerInAnimationWith = null;
+            transform.rotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);   // upright again
             if (trigger != null) trigger.EndSpecialAnimation(this);
         }
 
