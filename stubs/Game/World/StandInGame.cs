@@ -22,6 +22,10 @@ public static class StandInGame
     // Scene from scratch: players 1..3 exist but are not controlled. Returns the local player (id 0).
     public static PlayerControllerB SetUpRound(bool withCruiser = true, bool withKey = true)
     {
+        // Leaving the last session despawns what it had spawned, as the game does on going back to the menu.
+        if (NetworkManager.Singleton != null)
+            foreach (NetworkObject spawned in new List<NetworkObject>(NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values))
+                if (spawned != null && spawned.IsSpawned) spawned.Despawn();
         Frames.Reset();
         Reset();
         LethalLib.Modules.NetworkPrefabs.Reset();
