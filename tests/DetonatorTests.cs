@@ -58,4 +58,63 @@ public class DetonatorTests
         Assert.True(keys.wrecked);
         Assert.Empty(Frames.Errors);
     }
+
+    [Fact]
+    public void ClicksStopRearmAndAWreckRefuses()
+    {
+        var (player, keys, bike, remote) = Setup();
+        remote.ItemInteractLeftRight(false);
+        remote.ItemActivate(true, true);
+        Frames.RunSeconds(0.2f);
+        remote.ItemActivate(true, true);   // within half a second: counts once
+        Assert.Equal("Self-destruct in 5 seconds! Click again to stop it.", Game.LastTip);
+        Frames.RunSeconds(0.8f);
+        remote.ItemActivate(true, true);
+        Assert.Equal("Self-destruct stopped.", Game.LastTip);
+        Frames.RunSeconds(6f);
+        Assert.False(bike.IsBroken);
+
+        remote.ItemActivate(true, true);
+        player.transform.position += Vector3.back * 12f;   // out of the blast
+        Frames.RunSeconds(8f);
+        Assert.True(bike.IsBroken && keys.wrecked);
+        Assert.False(player.isPlayerDead);
+        player.transform.position = bike.transform.position - bike.transform.forward * 1.5f;
+        remote.ItemInteractLeftRight(false);
+        Assert.Equal("That one is already a wreck.", Game.LastTip);
+        remote.ItemActivate(true, true);
+        Assert.Equal("Nothing left to blow up.", Game.LastTip);
+
+        keys.NetworkObject.Despawn();
+        Frames.RunSeconds(0.6f);
+        remote.ItemActivate(true, true);
+        Assert.Equal("No signal. That vehicle's keys are gone.", Game.LastTip);
+        Assert.Empty(Frames.Errors);
+    }
+
+    [Fact]
+    public void UnlinkedAndNotOutRefuseAndTheLinkIsSaved()
+    {
+        PlayerControllerB player = Game.Start();
+        var keys = Game.Hold<VehicleKeysItem>(player, "Golf cart keys");
+        var remote = Game.Hold<DetonatorItem>(player, "Remote detonator");
+        remote.ItemInteractLeftRight(false);
+        Assert.Equal("Stand next to a motorbike or golf cart to link the detonator to it.", Game.LastTip);
+        remote.ItemActivate(true, true);
+        Assert.StartsWith("Not linked to anything.", Game.LastTip);
+
+        // A detonator saved when linked to these keys' golf cart, loaded with the cart put away.
+        int saved = keys.EnsureLinkCode() | (2 << 16);
+        remote.LoadItemSaveData(saved);
+        Assert.Equal(saved, remote.GetItemDataToSave());
+        Frames.RunSeconds(0.6f);
+        remote.ItemActivate(true, true);
+        Assert.Equal("Your golf cart is not out. Throw its keys first.", Game.LastTip);
+        remote.SetControlTipsForItem();
+        Assert.Contains("Linked to: Golf cart", Game.ControlTips);
+
+        remote.LoadItemSaveData(2 << 16);   // no code: not linked, whatever the kind bits say
+        Assert.Equal(0, remote.GetItemDataToSave());
+        Assert.Empty(Frames.Errors);
+    }
 }

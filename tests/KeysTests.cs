@@ -1,7 +1,6 @@
 // Issue 4: motorbike and golf cart keys: throw to summon, keys fly back, put away.
 using GameNetcodeStuff;
 using LethalBikesAndCarts;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -26,7 +25,7 @@ public class KeysTests
     static void Box(Vector3 center, Vector3 size, float tilt = 0f)
     {
         var go = new GameObject("Obstacle");
-        go.transform.SetPositionAndRotation(center, Quaternion.Euler(0f, 0f, tilt));
+        go.transform.SetPositionAndRotation(center, Quaternion.Euler(tilt, 0f, 0f));
         go.AddComponent<BoxCollider>().size = size;
     }
 
@@ -34,7 +33,7 @@ public class KeysTests
     static RideVehicle Throw(VehicleKeysItem keys)
     {
         keys.ItemActivate(true, true);
-        Frames.RunSeconds(2.5f);
+        Frames.RunSeconds(3f);
         return Out;
     }
 
@@ -82,7 +81,7 @@ public class KeysTests
         Assert.True(cart.IsBusy, "store animation plays");
         Frames.RunSeconds(1f);
         Assert.Null(Out);
-        Assert.False(cart.GetComponent<NetworkObject>().IsSpawned);
+        Assert.True(cart == null, "despawned");
         Assert.Contains("Throw to summon golf cart : [RMB]", Game.ControlTips);
 
         cart = Throw(keys);
@@ -126,13 +125,14 @@ public class KeysTests
             Assert.Null(Throw(keys));
             Assert.Equal(tip, Game.LastTip);
             Assert.Same(keys, player.currentlyHeldObjectServer);
+            Assert.Empty(Frames.Errors);
         }
         Refused("The ship has to be landed.", _ => StartOfRound.Instance.shipHasLanded = false);
         Refused("The ship has to be landed.", _ => StartOfRound.Instance.shipIsLeaving = true);
         Refused("Can't summon it inside the facility.", p => p.isInsideFactory = true);
         Refused("Get out of the ship first.", p => p.isInElevator = true);
         Refused("There is no ground there.", p => p.transform.position = new Vector3(0f, 0f, 199f));
-        Refused("Too steep there.", _ => Box(new Vector3(0f, 2.83f, 6.15f), new Vector3(10f, 1f, 10f), 0f), 0f);
+        Refused("Too steep there.", _ => Box(new Vector3(0f, 2.83f, 6.15f), new Vector3(10f, 1f, 10f), -40f), 0f);
         Refused("Can't throw it there.", _ => Box(new Vector3(0f, 1.5f, 2f), new Vector3(4f, 3f, 0.2f)), 0f);
         Refused("No room there. Find an open spot.", _ => Box(new Vector3(0.4f, 1f, 6f), new Vector3(0.2f, 2f, 8f)));
 

@@ -1,5 +1,4 @@
 // Issue 9: Paint can: choose a finish, paint a vehicle, its keys follow.
-using System.Linq;
 using GameNetcodeStuff;
 using LethalBikesAndCarts;
 using UnityEngine;
