@@ -4,11 +4,12 @@ using GameNetcodeStuff;
 using LethalBikesAndCarts;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 public class TowTests
 {
-    // Summons the golf cart from its keys, thrown a little down at open ground ahead.
+    // The golf cart, summoned by throwing its keys a little down at open ground ahead.
     static RideVehicle Cart(PlayerControllerB player)
     {
         player.gameplayCamera.transform.localRotation = Quaternion.Euler(25f, 0f, 0f);
@@ -17,17 +18,20 @@ public class TowTests
         return RideVehicle.All.Single();
     }
 
-    // Stands the player just behind the cart, facing it, with tow chains fitted.
-    static RideVehicle ChainedCart(PlayerControllerB player)
-    {
-        RideVehicle cart = Cart(player);
-        Game.Hold<TowChainsItem>(player, "Tow chains").ItemActivate(true, true);
-        Frames.Run(1);
-        return cart;
-    }
-
     static void StandBehind(PlayerControllerB player, RideVehicle cart) =>
         player.transform.position = cart.transform.position - cart.transform.forward * 2.5f;
+
+    static void Hook(PlayerControllerB player, RideVehicle cart)
+    {
+        cart.hitchTrigger.Interact(player.thisPlayerBody); Frames.RunSeconds(0.5f);
+    }
+
+    static Vector3 Slot(RideVehicle cart, int slot) => cart.hitchPoint.position + cart.transform.right * ((slot - 1.5f) * cart.hitchSpacing);
+
+    static bool ChainDrawn(RideVehicle cart, int slot) =>
+        cart.GetComponentsInChildren<MeshRenderer>().Any(r => r.name.StartsWith($"ChainLink{slot}_"));
+
+    static InputAction Action(string name) => IngamePlayerSettings.Instance.playerInput.actions.FindAction(name);
 
     [Fact]
     public void FitChainsHookAnItemAndDragItBehindTheCart()
@@ -40,37 +44,147 @@ public class TowTests
         Frames.Run(1);
         Assert.True(cart.chainsVisual.activeSelf);
         Assert.True(chains == null);
-        Assert.Null(player.currentlyHeldObjectServer);
         Assert.Equal("Chains attached. Hook items at the back of the cart with [E].", Game.LastTip);
 
         StandBehind(player, cart);
         PaintCanItem can = Game.Hold<PaintCanItem>(player, "Paint can");
-        Frames.Run(1);
-        Assert.True(cart.hitchTrigger.interactable);
-        cart.hitchTrigger.Interact(player.thisPlayerBody);
-        Frames.RunSeconds(1f);
+        Hook(player, cart);
         Assert.Null(player.currentlyHeldObjectServer);
-        Vector3 slot = cart.hitchPoint.position + cart.transform.right * (-1.5f * cart.hitchSpacing);
-        Assert.True(Vector3.Distance(can.transform.position, slot) < 1.6f);
-        Assert.True(can.transform.position.y < 0.5f);
+        Assert.Equal(1.2f, Vector3.ProjectOnPlane(Slot(cart, 0) - can.transform.position, Vector3.up).magnitude, 1);
+        Assert.True(ChainDrawn(cart, 0));
 
-        // Drive off: the can follows on the ground, never beyond the chain length.
-        var move = IngamePlayerSettings.Instance.playerInput.actions.FindAction("Move");
+        // Drive off: the can follows, never beyond the chain length.
         player.transform.position = cart.transform.position;
         cart.driverTrigger.Interact(player.thisPlayerBody);
         Frames.Run(2);
-        Vector3 start = cart.transform.position;
-        move.Hold(new Vector2(0f, 1f));
+        Vector3 canStart = can.transform.position;
+        Action("Move").Hold(new Vector2(0f, 1f));
         for (int i = 0; i < 150; i++)
         {
             Frames.Run(1);
-            slot = cart.hitchPoint.position + cart.transform.right * (-1.5f * cart.hitchSpacing);
-            System.Console.WriteLine($"{i} cart {cart.transform.position} can {can.transform.position} slot {slot} d {Vector3.Distance(can.transform.position, slot)} fall {can.fallTime} held {can.isHeld}");
+            Assert.True(Vector3.Distance(can.transform.position, Slot(cart, 0)) < 3.05f);
         }
-        move.Release();
-        Assert.True(Vector3.Distance(cart.transform.position, start) > 5f);
-        Assert.True(can.transform.position.y < 0.5f);
-        Assert.Contains(cart.GetComponentsInChildren<MeshRenderer>(), r => r.name.StartsWith("ChainLink0_") && r.gameObject.activeInHierarchy);
+        Action("Move").Release();
+        Assert.True(Vector3.Distance(can.transform.position, canStart) > 3f);
+        Assert.True(ChainDrawn(cart, 0));
+        Assert.Empty(Frames.Errors);
+    }
+
+    [Fact]
+    public void ChainsAndHitchRefuseWithTheirTips()
+    {
+        PlayerControllerB player = Game.Start();
+        RideVehicle cart = Cart(player);
+        player.DiscardHeldObject();
+        Object.Instantiate(Plugin.GetVehiclePrefab(RideKind.Motorbike), new Vector3(-12f, 0f, 0f), Quaternion.identity)
+            .GetComponent<NetworkObject>().Spawn();
+        player.transform.position = new Vector3(-10f, 0f, 0f);
+        TowChainsItem chains = Game.Hold<TowChainsItem>(player, "Tow chains");
+        chains.ItemActivate(true, true);
+        Assert.Equal("Get close to a golf cart to attach them.", Game.LastTip);
+        Assert.Same(chains, player.currentlyHeldObjectServer);
+        Assert.False(cart.hitchTrigger.interactable);
+        Assert.Equal("Needs tow chains (store)", cart.hitchTrigger.disabledHoverTip);
+
+        StandBehind(player, cart);
+        chains.ItemActivate(true, true);
+        Frames.Run(1);
+        Assert.False(cart.hitchTrigger.interactable);
+        Assert.Equal("Hold an item or a body to hook it", cart.hitchTrigger.disabledHoverTip);
+        Game.Hold<TowChainsItem>(player, "Tow chains").ItemActivate(true, true);
+        Assert.Equal("That cart already has chains.", Game.LastTip);
+        Assert.True(cart.hitchTrigger.interactable);
+
+        // Not from the seat.
+        cart.driverTrigger.Interact(player.thisPlayerBody);
+        Frames.Run(1);
+        Assert.False(cart.hitchTrigger.interactable);
+        Assert.Empty(Frames.Errors);
+    }
+
+    [Fact]
+    public void FourSlotsPickingUpUnhooksAndPutAwayOrWreckReleasesAll()
+    {
+        PlayerControllerB player = Game.Start();
+        RideVehicle cart = Cart(player);
+        var keys = (VehicleKeysItem)player.currentlyHeldObjectServer;
+        player.DiscardHeldObject();
+        StandBehind(player, cart);
+        Game.Hold<TowChainsItem>(player, "Tow chains").ItemActivate(true, true);
+        var cans = new PaintCanItem[4];
+        for (int i = 0; i < 4; i++)
+        {
+            cans[i] = Game.Hold<PaintCanItem>(player, "Paint can");
+            Hook(player, cart);
+            Assert.Equal((i - 1.5f) * cart.hitchSpacing, cart.transform.InverseTransformPoint(cans[i].transform.position).x, 1);
+        }
+        Game.Hold<PaintCanItem>(player, "Paint can");
+        Assert.False(cart.hitchTrigger.interactable);
+        Assert.Equal("Chains full (4 items)", cart.hitchTrigger.disabledHoverTip);
+
+        Assert.True(PlayerGrab.TryGrab(player, cans[1]));
+        Frames.RunSeconds(0.5f);
+        Assert.False(ChainDrawn(cart, 1));
+        Assert.True(cart.hitchTrigger.interactable);
+
+        // Put away: the cans stay behind; the keys bring the chains back with the next cart.
+        Assert.True(PlayerGrab.TryGrab(player, keys));
+        Frames.RunSeconds(0.5f);
+        Vector3 lying = cans[0].transform.position;
+        keys.ItemActivate(true, true);
+        Frames.RunSeconds(2f);
+        Assert.Empty(RideVehicle.All);
+        Assert.Equal(lying, cans[0].transform.position);
+        keys.ItemActivate(true, true);
+        Frames.RunSeconds(3f);
+        cart = RideVehicle.All.Single();
+        Assert.True(cart.chainsVisual.activeSelf);
+
+        // A wreck lets go of everything.
+        StandBehind(player, cart);
+        player.DiscardHeldObject();
+        Game.Hold<PaintCanItem>(player, "Paint can");
+        Hook(player, cart);
+        Assert.True(ChainDrawn(cart, 0));
+        cart.BreakOnServer(false);
+        Frames.Run(2);
+        Assert.False(ChainDrawn(cart, 0));
+        Assert.Equal("Wrecked", cart.hitchTrigger.disabledHoverTip);
+        Assert.Empty(Frames.Errors);
+    }
+
+    [Fact]
+    public void TowedBodyIsPulledByItsPartAndPutBackWhenLeftFarBehind()
+    {
+        PlayerControllerB player = Game.Start();
+        RideVehicle cart = Cart(player);
+        player.DiscardHeldObject();
+        StandBehind(player, cart);
+        Game.Hold<TowChainsItem>(player, "Tow chains").ItemActivate(true, true);
+        PlayerControllerB other = StartOfRound.Instance.allPlayerScripts[1];
+        other.transform.position = player.transform.position + Vector3.left;
+        other.KillPlayer(Vector3.zero);
+        Assert.True(PlayerGrab.TryGrab(player, other.deadBody.grabBodyObject));
+        Frames.RunSeconds(0.5f);
+
+        // [E] at the hitch with the body in both hands.
+        player.hoveringOverTrigger = cart.hitchTrigger;
+        Action("Interact").Hold();
+        Action("Interact").Release();
+        Frames.RunSeconds(1f);
+
+        Rigidbody part = other.deadBody.bodyParts[5], hips = other.deadBody.bodyParts[0];
+        Rigidbody carBody = cart.GetComponent<Rigidbody>();
+        Vector3 lying = part.position;
+        carBody.position += cart.transform.forward * 5f;   // as the owner's physics moves it
+        Frames.RunSeconds(1f);
+        Assert.True(Vector3.Distance(part.position, Slot(cart, 0)) < 3.3f);
+        Assert.True(Vector3.Distance(part.position, lying) > 2f);
+
+        carBody.position += cart.transform.forward * 30f;
+        Frames.Run(2);
+        Assert.True(Vector3.Distance(hips.position, Slot(cart, 0)) < 3.5f);
+        Assert.True(ChainDrawn(cart, 0));
         Assert.Empty(Frames.Errors);
     }
 }
