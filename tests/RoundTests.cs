@@ -40,17 +40,22 @@ public class RoundTests
         Assert.Equal("SA_CarDriver", bike.driverTrigger.animationString);
         Assert.Equal(80f, bike.driverTrigger.horizontalClamp);
         Assert.Equal("HandIcon", bike.driverTrigger.hoverIcon.name);
+        Assert.False(Game.Logged("not found"));
+        // Put away hurt, a day ending on a machine that isn't the server repairs nothing.
         bike.SetHealthOnServer(5);
-        bike.driverTrigger.Interact(player.thisPlayerBody);
-        Frames.Run(2);
-        Assert.True(player.inVehicleAnimation);
-
+        keys.ItemActivate(true, true);
+        Frames.RunSeconds(1.5f);
+        Assert.Empty(RideVehicle.All);
         NetworkManager.Singleton.SetStandInServer(false);
         RoundManager.Instance.DespawnPropsAtEndOfRound();
         NetworkManager.Singleton.SetStandInServer(true);
-        Assert.True(bike.IsSpawned);
+        bike = Summon(keys);
         Assert.Equal(5, bike.Health);
 
+        // Out and ridden when the day ends on the server: the rider is put off, it goes, the keys are repaired.
+        bike.driverTrigger.Interact(player.thisPlayerBody);
+        Frames.Run(2);
+        Assert.True(player.inVehicleAnimation);
         RoundManager.Instance.DespawnPropsAtEndOfRound();
         Frames.Run(2);
         Assert.True(bike == null);
@@ -102,6 +107,7 @@ public class RoundTests
         Assert.True(Game.Logged("Cruiser seat not found"));
         Assert.True(Game.Logged("The Cruiser's horn was not found"));
         Assert.NotEqual("SA_CarDriver", bike.driverTrigger.animationString);
+        Assert.Equal("TerminalHandIcon", bike.driverTrigger.hoverIcon.name);
 
         bike.driverTrigger.Interact(player.thisPlayerBody);
         Frames.Run(2);
@@ -110,6 +116,7 @@ public class RoundTests
         move.Hold(new Vector2(0f, 1f));
         Keyboard.current.Press(Key.LeftArrow);
         Keyboard.current.Press(Key.H);
+        Keyboard.current.Press(Key.UpArrow);
         Frames.RunSeconds(2f);
         move.Release();
         Keyboard.current.ReleaseAll();

@@ -68,6 +68,8 @@ public static class StandInGame
         terminal.buyableVehicles = withCruiser
             ? new[] { new BuyableVehicle { vehicleDisplayName = "Cruiser", vehiclePrefab = BuildCruiser() } }
             : new BuyableVehicle[0];
+        // The terminal is used through a trigger with the game's pointing-hand cursor icon.
+        terminal.gameObject.AddComponent<InteractTrigger>().hoverIcon = Icon("TerminalHandIcon");
 
         // Players: the local host (0) at the origin facing +z, and three uncontrolled ones.
         var network = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
