@@ -12,10 +12,7 @@ public class DamageTests
     static (RideVehicle, VehicleKeysItem) Summon(PlayerControllerB player, string keys = "Motorbike keys")
     {
         VehicleKeysItem item = Game.Hold<VehicleKeysItem>(player, keys);
-        player.gameplayCamera.transform.rotation = Quaternion.Euler(20f, 0f, 0f);
-        item.ItemActivate(true, true);
-        Frames.RunSeconds(3f);
-        return (RideVehicle.All.Last(), item);
+        return (Game.Summon(item), item);
     }
 
     // Lifts the vehicle just off the ground, upright, and sends it along at this speed.

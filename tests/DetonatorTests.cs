@@ -13,10 +13,7 @@ public class DetonatorTests
     {
         PlayerControllerB player = Game.Start();
         var keys = Game.Hold<VehicleKeysItem>(player, "Motorbike keys");
-        player.gameplayCamera.transform.localRotation = Quaternion.Euler(25f, 0f, 0f);
-        keys.ItemActivate(true, true);
-        Frames.RunSeconds(3f);
-        RideVehicle bike = Object.FindObjectOfType<RideVehicle>();
+        RideVehicle bike = Game.Summon(keys);
         Assert.NotNull(bike);
         Assert.Same(keys, player.currentlyHeldObjectServer);
         var remote = Game.Hold<DetonatorItem>(player, "Remote detonator");

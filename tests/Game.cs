@@ -44,6 +44,15 @@ public static class Game
         return item;
     }
 
+    // Throws the keys a little down at open ground ahead, as a player summons; the vehicle that came out.
+    public static RideVehicle Summon(VehicleKeysItem keys)
+    {
+        keys.playerHeldBy.gameplayCamera.transform.localRotation = Quaternion.Euler(20f, 0f, 0f);
+        keys.ItemActivate(true, true);
+        Frames.RunSeconds(3f);
+        return RideVehicle.All.LastOrDefault();
+    }
+
     public static string LastTip => HUDManager.Instance.LastTip.Body;
 
     public static string[] ControlTips => HUDManager.Instance.ControlTips;

@@ -6,16 +6,6 @@ using Xunit;
 
 public class PaintCanTests
 {
-    // Throws the keys a little down at open ground and waits for the vehicle to come out and the keys to fly back.
-    private static RideVehicle Summon(PlayerControllerB player, VehicleKeysItem keys)
-    {
-        player.cameraContainerTransform.localRotation = Quaternion.Euler(20f, 0f, 0f);
-        keys.ItemActivate(true, true);
-        Frames.RunSeconds(3f);
-        Assert.Same(keys, player.currentlyHeldObjectServer);
-        return Object.FindObjectOfType<RideVehicle>();
-    }
-
     private static Material BodySlot(RideVehicle ride) => ride.bodyRenderer.sharedMaterials[ride.paintSlot];
 
     private static Material Slot(GrabbableObject item, int slot) => item.mainObjectRenderer.sharedMaterials[slot];
@@ -25,7 +15,7 @@ public class PaintCanTests
     {
         PlayerControllerB player = Game.Start();
         var keys = Game.Hold<VehicleKeysItem>(player, "Motorbike keys");
-        RideVehicle ride = Summon(player, keys);
+        RideVehicle ride = Game.Summon(keys);
         Material factory = BodySlot(ride), keysFactory = Slot(keys, keys.paintSlot);
         var can = Game.Hold<PaintCanItem>(player, "Paint can");
         var icons = HUDManager.Instance.itemSlotIcons;
@@ -79,7 +69,7 @@ public class PaintCanTests
         keys.ItemActivate(true, true);
         Frames.RunSeconds(1.5f);
         Assert.Null(Object.FindObjectOfType<RideVehicle>());
-        ride = Summon(player, keys);
+        ride = Game.Summon(keys);
         Assert.Equal(1, ride.Paint);
         Assert.Same(Paints.GetMaterial(1), BodySlot(ride));
         Assert.Empty(Frames.Errors);
@@ -95,7 +85,7 @@ public class PaintCanTests
 
         player.DiscardHeldObject();
         var keys = Game.Hold<VehicleKeysItem>(player, "Motorbike keys");
-        RideVehicle ride = Summon(player, keys);
+        RideVehicle ride = Game.Summon(keys);
         player.DiscardHeldObject();
         Assert.True(PlayerGrab.TryGrab(player, can));
         Frames.RunSeconds(0.5f);

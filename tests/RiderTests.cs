@@ -9,16 +9,6 @@ public class RiderTests
 {
     static InputAction Action(string name) => IngamePlayerSettings.Instance.playerInput.actions.FindAction(name);
 
-    // Throws golf cart keys a little down at open ground, as a player summons the cart.
-    static RideVehicle SummonCart(PlayerControllerB player)
-    {
-        Game.Hold<VehicleKeysItem>(player, "Golf cart keys").ItemActivate(true, true);
-        Frames.RunSeconds(3f);
-        RideVehicle cart = Object.FindObjectOfType<RideVehicle>();
-        Assert.NotNull(cart);
-        return cart;
-    }
-
     // Points at the trigger and presses the interact key.
     static void Use(PlayerControllerB player, InteractTrigger trigger)
     {
@@ -34,7 +24,7 @@ public class RiderTests
     {
         PlayerControllerB player = Game.Start();
         player.cameraContainerTransform.localRotation = Quaternion.Euler(20f, 0f, 0f);
-        RideVehicle cart = SummonCart(player);
+        RideVehicle cart = Game.Summon(Game.Hold<VehicleKeysItem>(player, "Golf cart keys"));
         PlayerControllerB other = StartOfRound.Instance.allPlayerScripts[1];
         other.KillPlayer(Vector3.zero, true);
         GrabbableObject body = other.deadBody.grabBodyObject;
@@ -62,7 +52,7 @@ public class RiderTests
     {
         PlayerControllerB player = Game.Start();
         player.cameraContainerTransform.localRotation = Quaternion.Euler(20f, 0f, 0f);
-        RideVehicle cart = SummonCart(player);
+        RideVehicle cart = Game.Summon(Game.Hold<VehicleKeysItem>(player, "Golf cart keys"));
         Transform body = player.playerBodyAnimator.transform;
         Transform leftHand = body.Find("spine/spine.001/spine.002/spine.003/shoulder.L/arm.L_upper/arm.L_lower/hand.L");
         Transform rightHand = body.Find("spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper/arm.R_lower/hand.R");

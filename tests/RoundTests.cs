@@ -21,22 +21,13 @@ public class RoundTests
 
     static System.Collections.Generic.IEnumerable<Item> Ours => LethalLib.Modules.Items.ShopItems.Select(shop => shop.item);
 
-    // Throws the keys a little down at open ground ahead: the motorbike comes out.
-    static RideVehicle Summon(VehicleKeysItem keys)
-    {
-        keys.playerHeldBy.gameplayCamera.transform.localRotation = Quaternion.Euler(25f, 0f, 0f);
-        keys.ItemActivate(true, true);
-        Frames.RunSeconds(3f);
-        return RideVehicle.All.Single();
-    }
-
     [Fact]
     public void DayEndPutsTheRideAwayOnTheServerAndTheKeysComeBackRepaired()
     {
         ForgetBorrowed();
         PlayerControllerB player = Game.Start();
         var keys = Game.Hold<VehicleKeysItem>(player, "Motorbike keys");
-        RideVehicle bike = Summon(keys);
+        RideVehicle bike = Game.Summon(keys);
         Assert.Equal("SA_CarDriver", bike.driverTrigger.animationString);
         Assert.Equal(80f, bike.driverTrigger.horizontalClamp);
         Assert.Equal("HandIcon", bike.driverTrigger.hoverIcon.name);
@@ -49,7 +40,7 @@ public class RoundTests
         NetworkManager.Singleton.SetStandInServer(false);
         RoundManager.Instance.DespawnPropsAtEndOfRound();
         NetworkManager.Singleton.SetStandInServer(true);
-        bike = Summon(keys);
+        bike = Game.Summon(keys);
         Assert.Equal(5, bike.Health);
 
         // Out and ridden when the day ends on the server: the rider is put off, it goes, the keys are repaired.
@@ -63,7 +54,7 @@ public class RoundTests
         Assert.False(player.inVehicleAnimation);
         Assert.Same(keys, player.currentlyHeldObjectServer);
 
-        RideVehicle again = Summon(keys);
+        RideVehicle again = Game.Summon(keys);
         Assert.Equal(again.MaxHealth, again.Health);
         Assert.Empty(Frames.Errors);
     }
@@ -103,7 +94,7 @@ public class RoundTests
     {
         ForgetBorrowed();
         PlayerControllerB player = Game.Start(withCruiser: false);
-        RideVehicle bike = Summon(Game.Hold<VehicleKeysItem>(player, "Motorbike keys"));
+        RideVehicle bike = Game.Summon(Game.Hold<VehicleKeysItem>(player, "Motorbike keys"));
         Assert.True(Game.Logged("Cruiser seat not found"));
         Assert.True(Game.Logged("The Cruiser's horn was not found"));
         Assert.NotEqual("SA_CarDriver", bike.driverTrigger.animationString);

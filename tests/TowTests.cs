@@ -12,10 +12,7 @@ public class TowTests
     // The golf cart, summoned by throwing its keys a little down at open ground ahead.
     static RideVehicle Cart(PlayerControllerB player)
     {
-        player.gameplayCamera.transform.localRotation = Quaternion.Euler(25f, 0f, 0f);
-        Game.Hold<VehicleKeysItem>(player, "Golf cart keys").ItemActivate(true, true);
-        Frames.RunSeconds(3f);
-        return RideVehicle.All.Single();
+        return Game.Summon(Game.Hold<VehicleKeysItem>(player, "Golf cart keys"));
     }
 
     static void StandBehind(PlayerControllerB player, RideVehicle cart) =>
