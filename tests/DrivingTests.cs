@@ -1,41 +1,167 @@
-// Issue 5: driving.
-using System.Linq;
+// Issue 5: driving: take a seat, throttle, brake, steer, gears, lights, horn, dashboard and screen, get off.
+using System.Reflection;
 using GameNetcodeStuff;
 using LethalBikesAndCarts;
+using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
-using Xunit.Abstractions;
 
 public class DrivingTests
 {
-    private readonly ITestOutputHelper output;
-    public DrivingTests(ITestOutputHelper output) { this.output = output; }
+    private static InputAction Action(string name) => IngamePlayerSettings.Instance.playerInput.actions.FindAction(name);
+
+    private static void Tap(Key key) { Keyboard.current.Press(key); Frames.Run(1); Keyboard.current.Release(key); }
+
+    private static float Kmh(RideVehicle v) => Vector3.Dot(v.body.velocity, v.transform.forward) * 3.6f;
+
+    private static string Screen(RideVehicle v) => v.screenAnchor.Find("LethalBikesAndCartsScreen/Text").GetComponent<TextMeshProUGUI>().text;
+
+    private static TextMeshProUGUI DashboardLine() =>
+        HUDManager.Instance.controlTipLines[^1].transform.parent.Find("LethalBikesAndCartsDashboard").GetComponent<TextMeshProUGUI>();
 
     [Fact]
-    public void Probe()
+    public void DriveTheMotorbikeFromSittingDownToGettingOff()
     {
         PlayerControllerB player = Game.Start();
-        var keys = Game.Hold<VehicleKeysItem>(player, "Motorbike keys");
-        player.gameplayCamera.transform.localRotation = Quaternion.Euler(20f, 0f, 0f);
-        keys.ItemActivate(true, true);
-        Frames.RunSeconds(3f);
-        output.WriteLine("errors " + string.Join(";", Frames.Errors));
-        RideVehicle v = RideVehicle.All.FirstOrDefault();
-        output.WriteLine("vehicle " + (v == null ? "none" : v.transform.position.ToString()));
-        if (v == null) return;
-        v.driverTrigger.Interact(player.transform);
+        RideVehicle bike = Game.Summon(Game.Hold<VehicleKeysItem>(player, "Motorbike keys"));
+        Assert.InRange(bike.transform.position.y, -0.05f, 0.05f);
+        Assert.True(bike.body.isKinematic);   // parked
+        bike.driverTrigger.Interact(player.thisPlayerBody);
         Frames.Run(2);
-        var move = IngamePlayerSettings.Instance.playerInput.actions.FindAction("Move");
-        move.Hold(new Vector2(0, 1));
-        for (int i = 0; i < 6; i++)
-        {
-            Frames.Run(1);
-            var hull = v.GetComponent<BoxCollider>();
-            foreach (var c in Physics.OverlapBox(hull.bounds.center, hull.bounds.extents + Vector3.one * 0.05f, v.transform.rotation, -1, QueryTriggerInteraction.Ignore))
-                output.WriteLine("  overlaps " + c.name + " layer " + c.gameObject.layer + " " + c.GetType().Name + " at " + c.transform.position);
-            output.WriteLine($"{Time.time:F2} pos {v.transform.position} v {v.body.velocity} rot {v.transform.eulerAngles} w {v.body.angularVelocity}");
-        }
-        output.WriteLine("errors " + string.Join(";", Frames.Errors));
+        Assert.True(player.inVehicleAnimation);
+        Assert.Equal(1, player.playerBodyAnimator.GetInteger("SA_CarAnim"));
+        Assert.Contains("Throttle / reverse : [W] / [S]", Game.ControlTips);
+        string dash = DashboardLine().text;
+        Assert.Contains("Gear up / down : [Up] / [Down]", dash);
+        Assert.Contains("Low / high beams : [Left] / [Right]", dash);
+        Assert.Contains("Horn : [H]", dash);
+
+        Action("Move").Hold(new Vector2(0f, 1f));
+        Frames.RunSeconds(2f);
+        Assert.InRange(Kmh(bike), 38f, 40.5f);
+        Assert.Contains("40</size>", Screen(bike));
+        Assert.Contains("GEAR 1/3", Screen(bike));
+        Assert.Contains("LIGHTS <color=#4d7a5c>OFF", Screen(bike));
+        Tap(Key.UpArrow);
+        Frames.RunSeconds(2f);
+        Assert.InRange(Kmh(bike), 78f, 80.5f);
+        Assert.Contains("GEAR 2/3", Screen(bike));
+        Assert.InRange(bike.transform.position.y, -0.05f, 0.05f);
+
+        Action("Move").Hold(new Vector2(1f, 1f));
+        Frames.RunSeconds(1f);
+        Assert.InRange(bike.transform.eulerAngles.y, 30f, 120f);
+        Assert.InRange(bike.model.localEulerAngles.z, 335f, 345f);   // leans 20 degrees into the right turn
+
+        Action("Move").Release();
+        Action("Sprint").Hold();
+        Frames.RunSeconds(2f);
+        Assert.InRange(Kmh(bike), -0.5f, 0.5f);
+        Action("Sprint").Release();
+
+        Tap(Key.LeftArrow);
+        Frames.RunSeconds(0.2f);
+        Light[] beams = bike.GetComponentsInChildren<Light>(true);
+        Assert.Contains(beams, l => l.enabled && l.transform.parent.name == "LowBeams");
+        Assert.Equal("HeadlightsOn", bike.headlightLamps[0].sharedMaterials[1].name);
+        Assert.EndsWith("LIGHTS LOW", Screen(bike));
+        Tap(Key.RightArrow);
+        Frames.RunSeconds(0.2f);
+        Assert.All(beams, l => Assert.Equal(l.transform.parent.name == "HighBeams", l.enabled));
+        Assert.Contains("HIGH", Screen(bike));
+
+        int noises = RoundManager.Instance.Noises.Count;
+        Keyboard.current.Press(Key.H);
+        Frames.RunSeconds(3f);
+        AudioSource horn = bike.transform.Find("Horn").GetComponent<AudioSource>();
+        Assert.True(horn.isPlaying);
+        Assert.Equal(1.3f, horn.pitch);
+        Assert.Equal(2, RoundManager.Instance.Noises.Count - noises);
+        Keyboard.current.Release(Key.H);
+        Frames.RunSeconds(0.5f);
+        Assert.False(horn.isPlaying);
+
+        Action("Jump").Hold();
+        Frames.Run(2);
+        Assert.False(player.inVehicleAnimation);
+        Assert.True(Vector3.Distance(bike.exitPoints[0].position + Vector3.up * 0.05f, player.transform.position) < 0.03f);
+        Assert.False(bike.HasDriver);
+        Assert.False(DashboardLine().gameObject.activeSelf);
+        Assert.Contains(Game.ControlTips, t => t.Contains("Put away motorbike"));
+        Assert.True(bike.driverTrigger.interactable);
+        Assert.Empty(Frames.Errors);
+    }
+
+    [Fact]
+    public void GearsFollowTheConfigAndSBrakesThenReverses()
+    {
+        PlayerControllerB player = Game.Start("[Motorbike]\nTop speed per gear in kmh = 20,30,40\n");
+        RideVehicle bike = Game.Summon(Game.Hold<VehicleKeysItem>(player, "Motorbike keys"));
+        bike.driverTrigger.Interact(player.thisPlayerBody);
+        Action("Move").Hold(new Vector2(0f, 1f));
+        Frames.RunSeconds(1.5f);
+        Assert.InRange(Kmh(bike), 19f, 20.5f);
+        Tap(Key.UpArrow);
+        Frames.RunSeconds(1.5f);
+        Assert.InRange(Kmh(bike), 29f, 30.5f);
+        Tap(Key.DownArrow);
+        Frames.RunSeconds(1.5f);
+        Assert.InRange(Kmh(bike), 19f, 21f);
+        Assert.Contains("GEAR 1/3", Screen(bike));
+
+        Action("Move").Hold(new Vector2(0f, -1f));
+        Frames.RunSeconds(0.3f);
+        Assert.InRange(Kmh(bike), 0f, 12f);   // braking first
+        Frames.RunSeconds(1.5f);
+        Assert.InRange(Kmh(bike), -15f, -13f);   // then slowly backwards
+
+        // Shift + W + A spins it round on the spot.
+        float heading = bike.transform.eulerAngles.y;
+        Vector3 spot = bike.transform.position;
+        Action("Sprint").Hold();
+        Action("Move").Hold(new Vector2(-1f, 1f));
+        Frames.RunSeconds(1f);
+        Assert.True(Mathf.Abs(Mathf.DeltaAngle(heading, bike.transform.eulerAngles.y)) > 90f);
+        Assert.True(Vector3.Distance(spot, bike.transform.position) < 2f);
+        Assert.Empty(Frames.Errors);
+    }
+
+    [Fact]
+    public void ASeatGoesToOneRiderAndADeadRiderFreesIt()
+    {
+        PlayerControllerB player = Game.Start();
+        RideVehicle cart = Game.Summon(Game.Hold<VehicleKeysItem>(player, "Golf cart keys"));
+        Assert.InRange(cart.transform.position.y, -0.05f, 0.05f);
+        PlayerControllerB other = StartOfRound.Instance.allPlayerScripts[1];
+        other.isPlayerControlled = true;
+        // A wall over the first exit point: the refused rider steps off at the next one.
+        var wall = new GameObject("Wall") { layer = 8 }.AddComponent<BoxCollider>();
+        wall.transform.position = cart.exitPoints[0].position + Vector3.up;
+        wall.size = new Vector3(0.6f, 4f, 0.6f);
+
+        // The other player's claim reaches the server just before ours crosses it.
+        typeof(RideVehicle).GetMethod("ClaimSeatServerRpc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cart, new object[] { 0, 1 });
+        cart.driverTrigger.Interact(player.thisPlayerBody);
+        Assert.Equal("That seat is taken.", Game.LastTip);
+        Assert.False(player.inVehicleAnimation);
+        Assert.True(Vector3.Distance(cart.exitPoints[1].position + Vector3.up * 0.05f, player.transform.position) < 0.03f);
+        Frames.Run(1);
+        Assert.False(cart.driverTrigger.interactable);
+        Assert.Equal("(Taken)", cart.driverTrigger.disabledHoverTip);
+        cart.driverTrigger.Interact(player.thisPlayerBody);
+        Assert.False(player.inVehicleAnimation);
+
+        // The passenger seat is still free; the dead driver's seat frees up.
+        cart.passengerTrigger.Interact(player.thisPlayerBody);
+        Frames.Run(1);
+        Assert.True(player.inVehicleAnimation);
+        Assert.Equal("Get off : [Space]", Game.ControlTips[0]);
+        Assert.False(cart.passengerTrigger.interactable);
+        other.KillPlayer(Vector3.zero);
+        Frames.Run(2);
+        Assert.False(cart.HasDriver);
+        Assert.True(cart.driverTrigger.interactable);
+        Assert.Empty(Frames.Errors);
     }
 }

@@ -115,6 +115,12 @@ public partial class GrabbableObject : NetworkBehaviour
 
     public virtual void GrabItem() { }
 
+    // The game's EnablePhysics: a held item's colliders are off, so it touches nothing.
+    public void EnablePhysics(bool enable)
+    {
+        foreach (Collider c in GetComponentsInChildren<Collider>(true)) c.enabled = enable;
+    }
+
     // Taken into the hand: the local holder sees its control tips.
     public virtual void EquipItem()
     {

@@ -242,6 +242,7 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer = item;
             isHoldingObject = true;
             twoHanded = item.itemProperties != null && item.itemProperties.twoHanded;
+            item.EnablePhysics(false);
             item.LateUpdate();   // in the hand at once
             item.GrabItem();
             item.EquipItem();
@@ -301,6 +302,7 @@ namespace GameNetcodeStuff
         {
             RemoveFromSlots(item);
             item.DiscardItem();
+            item.EnablePhysics(true);
             item.parentObject = null;
             item.isHeld = false;
             item.isPocketed = false;
