@@ -21,7 +21,6 @@ public static class Game
         PlayerControllerB player = StandInGame.SetUpRound(withCruiser, withKey);
         ManualLogSource.Lines.Clear();
         new HarmonyLib.Harmony("test").UnpatchAll("LethalBikesAndCarts"); // a fresh game process has none
-        Paths.PluginPath = null;
         Paths.ConfigPath = Directory.CreateTempSubdirectory("lbc-config").FullName;
         if (config != null) File.WriteAllText(ConfigFile, config);
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();

@@ -1,6 +1,7 @@
 // Issue 3: the plugin's start, and the config rules it rests on.
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using BepInEx;
 using HarmonyLib;
@@ -95,5 +96,23 @@ public class StartTests
             Assert.Empty(NetworkPrefabs.Prefabs);
             Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains("LethalBikesAndCarts"));
         }
+    }
+
+    [Fact]
+    public void AnItemWhoseMeshIsNotReadableKeepsItsBundleIcon()
+    {
+        JsonNode bundle = JsonNode.Parse(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "lethalbikesandcartsassets")));
+        bundle["assets"]["PaintCanMesh"]["readable"] = false;
+        string folder = Directory.CreateTempSubdirectory("lbc-plugin").FullName;
+        File.WriteAllText(Path.Combine(folder, "lethalbikesandcartsassets"), bundle.ToJsonString());
+        ((System.Collections.IDictionary)typeof(ItemIcons).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        Paths.PluginPath = folder;
+        try { Game.Start(); }
+        finally { Paths.PluginPath = null; }
+
+        Assert.Equal(5, Items.ShopItems.Count);
+        Assert.Equal(256, Game.Item("Motorbike keys").itemIcon.texture.width);
+        Assert.NotEqual(256, Game.Item("Paint can").itemIcon.texture.width);
+        Assert.True(Game.Logged("Mesh PaintCanMesh is not readable; its item keeps the default icon."));
     }
 }
