@@ -36,8 +36,6 @@ namespace LethalLib.Modules
         public sealed class ShopItem
         {
             public Item item;
-            public TerminalNode buyNode1;
-            public TerminalNode buyNode2;
             public TerminalNode itemInfo;
             public int price;
         }
@@ -50,7 +48,7 @@ namespace LethalLib.Modules
         public static void RegisterShopItem(Item shopItem, TerminalNode buyNode1, TerminalNode buyNode2, TerminalNode itemInfo, int price)
         {
             if (shopItem == null) throw new ArgumentNullException(nameof(shopItem));
-            shopItems.Add(new ShopItem { item = shopItem, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo, price = price });
+            shopItems.Add(new ShopItem { item = shopItem, itemInfo = itemInfo, price = price });
         }
 
         public static void Reset() => shopItems.Clear();

@@ -24,12 +24,9 @@ namespace Unity.Netcode
 
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager != null && NetworkManager.IsListening && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsListening && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsListening && NetworkManager.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
-        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }

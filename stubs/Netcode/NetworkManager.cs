@@ -15,8 +15,6 @@ namespace Unity.Netcode
 
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public ulong LocalClientId { get; private set; }
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
 
@@ -39,7 +37,6 @@ namespace Unity.Netcode
         {
             IsListening = true;
             IsServer = isServer;
-            IsClient = true;
             LocalClientId = isServer ? ServerClientId : 1UL;
         }
 

@@ -14,10 +14,8 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; private set; }
         public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
-        public bool DestroyWithScene { get; private set; }
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
         public void Spawn(bool destroyWithScene = false)
         {
@@ -25,7 +23,6 @@ namespace Unity.Netcode
             if (IsSpawned) throw new InvalidOperationException($"{name} is already spawned.");
             NetworkObjectId = manager.SpawnManager.Add(this);
             OwnerClientId = NetworkManager.ServerClientId;
-            DestroyWithScene = destroyWithScene;
             IsSpawned = true;
             foreach (var behaviour in Behaviours()) behaviour.OnNetworkSpawn();
         }
@@ -56,7 +53,6 @@ namespace Unity.Netcode
             }
         }
 
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
 
         private NetworkManager RequireServer(string what)
         {

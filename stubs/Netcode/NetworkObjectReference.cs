@@ -8,19 +8,12 @@ namespace Unity.Netcode
     public struct NetworkObjectReference : IEquatable<NetworkObjectReference>
     {
         private ulong networkObjectId;
-        public ulong NetworkObjectId => networkObjectId;
 
         public NetworkObjectReference(NetworkObject networkObject)
         {
             if (networkObject == null) throw new ArgumentNullException(nameof(networkObject));
             if (!networkObject.IsSpawned) throw new ArgumentException($"{networkObject.name} must be spawned to be referenced.", nameof(networkObject));
             networkObjectId = networkObject.NetworkObjectId;
-        }
-
-        public NetworkObjectReference(GameObject gameObject)
-            : this(gameObject == null ? throw new ArgumentNullException(nameof(gameObject))
-                : gameObject.GetComponent<NetworkObject>() ?? throw new ArgumentException($"{gameObject.name} has no NetworkObject.", nameof(gameObject)))
-        {
         }
 
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
@@ -34,7 +27,6 @@ namespace Unity.Netcode
         }
 
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
 
         public bool Equals(NetworkObjectReference other) => networkObjectId == other.networkObjectId;
         public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);

@@ -4,8 +4,5 @@ namespace UnityEngine
 {
     public partial class Camera : Behaviour
     {
-        public float fieldOfView = 66f;
-        public float nearClipPlane = 0.05f;
-        public float farClipPlane = 400f;
     }
 }

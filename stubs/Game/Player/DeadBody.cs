@@ -6,7 +6,6 @@ using UnityEngine;
 
 public partial class DeadBodyInfo : MonoBehaviour
 {
-    public PlayerControllerB playerScript;
     public Rigidbody[] bodyParts = new Rigidbody[0];
     public bool deactivated;
     public GrabbableObject grabBodyObject;
@@ -38,7 +37,6 @@ public partial class DeadBodyInfo : MonoBehaviour
         Quaternion facing = player != null ? Quaternion.Euler(0f, player.transform.eulerAngles.y, 0f) : Quaternion.identity;
         go.transform.rotation = facing;
         DeadBodyInfo body = go.AddComponent<DeadBodyInfo>();
-        body.playerScript = player;
 
         (string Name, Vector3 At)[] parts =
         {

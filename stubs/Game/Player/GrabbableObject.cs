@@ -18,8 +18,6 @@ public partial class GrabbableObject : NetworkBehaviour
     // The hand (item holder) a held item follows.
     public Transform parentObject;
     public bool isInShipRoom;
-    public bool isInElevator;
-    public bool isInFactory;
 
     // The fall from startFallingPosition to targetFloorPosition, both in the parent's local space;
     // fallTime runs from 0 (start) to 1 (landed).

@@ -17,10 +17,7 @@ public partial class InteractTrigger : MonoBehaviour
     public string disabledHoverTip = "";
     public Sprite hoverIcon;
     public Sprite disabledHoverIcon;
-    public bool oneHandedItemAllowed = true;
     public bool twoHandedItemAllowed;
-    public bool holdInteraction;
-    public float timeToHold = 0.5f;
 
     // Special animation: the player is put in inSpecialInteractAnimation (and inVehicleAnimation when
     // setVehicleAnimation) at playerPositionNode, and kept there until the animation is cancelled.
@@ -44,7 +41,6 @@ public partial class InteractTrigger : MonoBehaviour
     public InteractEventFloat holdingInteractEvent = new InteractEventFloat();
 
     // The player currently in this trigger's special animation.
-    public PlayerControllerB playerInAnimation;
 
     public void Interact(Transform playerTransform)
     {
@@ -62,7 +58,6 @@ public partial class InteractTrigger : MonoBehaviour
         // The player is in the animation before onInteractEarly, so a seat refused at once
         // (RPCs run immediately here) can cancel it from inside the call.
         isPlayingSpecialAnimation = true;
-        playerInAnimation = player;
         player.inSpecialInteractAnimation = true;
         player.inVehicleAnimation = setVehicleAnimation;
         player.currentTriggerInAnimationWith = this;
@@ -84,7 +79,6 @@ public partial class InteractTrigger : MonoBehaviour
     internal void EndSpecialAnimation(PlayerControllerB player)
     {
         isPlayingSpecialAnimation = false;
-        playerInAnimation = null;
         if (player.playerBodyAnimator != null && !string.IsNullOrEmpty(stopAnimationString))
             player.playerBodyAnimator.SetTrigger(stopAnimationString);
         onCancelAnimation?.Invoke(player);

@@ -5,11 +5,8 @@ using UnityEngine;
 public partial class Item : ScriptableObject
 {
     public string itemName = "";
-    public int itemId;
     public GameObject spawnPrefab;
     public Sprite itemIcon;
-    public int creditsWorth;
-    public bool isScrap;
     public bool twoHanded;
     // Counted above a base of 1 in the carrier's carryWeight.
     public float weight = 1f;

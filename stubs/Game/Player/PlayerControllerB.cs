@@ -50,7 +50,6 @@ namespace GameNetcodeStuff
         public GrabbableObject ItemOnlySlot;
         public int currentItemSlot;
         public GrabbableObject currentlyHeldObjectServer;
-        public bool isHoldingObject;
         public bool twoHanded;
         public bool equippedUsableItemQE;
         public float carryWeight = 1f;
@@ -240,7 +239,6 @@ namespace GameNetcodeStuff
             item.hasHitGround = false;
             item.reachedFloorTarget = false;
             currentlyHeldObjectServer = item;
-            isHoldingObject = true;
             twoHanded = item.itemProperties != null && item.itemProperties.twoHanded;
             item.EnablePhysics(false);
             item.LateUpdate();   // in the hand at once
@@ -331,7 +329,6 @@ namespace GameNetcodeStuff
             if (currentlyHeldObjectServer == item)
             {
                 currentlyHeldObjectServer = null;
-                isHoldingObject = false;
                 twoHanded = false;
                 if (IsLocalPlayer && HUDManager.Instance != null) HUDManager.Instance.ClearControlTips();
             }

@@ -14,7 +14,6 @@ public enum EnemySize
 
 public class EnemyType : ScriptableObject
 {
-    public string enemyName;
     public EnemySize EnemySize;
 }
 

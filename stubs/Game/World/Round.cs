@@ -23,9 +23,6 @@ public class StartOfRound : NetworkBehaviour
     public TMPro.TextMeshProUGUI deadlineMonitorText;
     public List<PlayerPhysicsRegion> CurrentPlayerPhysicsRegions = new List<PlayerPhysicsRegion>();
 
-    // How many times a carried weight changed (SendChangedWeightEvent).
-    public int ChangedWeightEvents { get; private set; }
-
     private void Awake() => Instance = this;
 
     // The game's start; src adds a Harmony postfix. Here: the players go under the container.
@@ -39,7 +36,7 @@ public class StartOfRound : NetworkBehaviour
         }
     }
 
-    public void SendChangedWeightEvent() => ChangedWeightEvents++;
+    public void SendChangedWeightEvent() { }
 }
 
 // One noise made through RoundManager.PlayAudibleNoise.

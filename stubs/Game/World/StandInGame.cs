@@ -66,7 +66,7 @@ public static class StandInGame
 
         var terminal = new GameObject("Terminal").AddComponent<Terminal>();
         terminal.buyableVehicles = withCruiser
-            ? new[] { new BuyableVehicle { vehicleDisplayName = "Cruiser", vehiclePrefab = BuildCruiser() } }
+            ? new[] { new BuyableVehicle { vehiclePrefab = BuildCruiser() } }
             : new BuyableVehicle[0];
         // The terminal is used through a trigger with the game's pointing-hand cursor icon.
         terminal.gameObject.AddComponent<InteractTrigger>().hoverIcon = Icon("TerminalHandIcon");
@@ -106,7 +106,7 @@ public static class StandInGame
         T enemy = go.AddComponent<T>();
         enemy.enemyHP = hp;
         enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
-        enemy.enemyType.name = enemy.enemyType.enemyName = typeof(T).Name;
+        enemy.enemyType.name = typeof(T).Name;
         enemy.enemyType.EnemySize = size;
         var collision = new GameObject("Collision") { layer = EnemiesLayer };
         collision.transform.SetParent(go.transform, false);

@@ -19,7 +19,6 @@ public class TerminalNode : ScriptableObject
 [Serializable]
 public class BuyableVehicle
 {
-    public string vehicleDisplayName;
     public GameObject vehiclePrefab;
 }
 

@@ -13,9 +13,6 @@ namespace UnityEngine
         private static readonly List<(Object obj, float due)> pendingDestroys = new List<(Object, float)>();
 
         internal static bool InFrame { get; private set; }
-        // Raised at the very start of every frame, before time advances (e.g. to roll input "this frame" state).
-        public static event Action BeforeFrame;
-        public static event Action FrameStarted { add => BeforeFrame += value; remove => BeforeFrame -= value; }
         // Exceptions thrown by messages and coroutines: logged and kept here while the engine carries on, as Unity does.
         public static readonly List<Exception> Errors = new List<Exception>();
 
@@ -44,7 +41,6 @@ namespace UnityEngine
 
         private static void RunOne()
         {
-            BeforeFrame?.Invoke();
             Time.frameCount++;
             Time.time = (float)(Time.frameCount * (double)Step);
             InFrame = true;
@@ -115,11 +111,6 @@ namespace UnityEngine
             return co;
         }
         internal static void StopCoroutine(Coroutine co) { co.done = true; coroutines.Remove(co); }
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in coroutines.ToArray())
-                if (ReferenceEquals(co.owner, owner) && co.stack.Contains(routine)) StopCoroutine(co);
-        }
         internal static void StopCoroutinesOf(MonoBehaviour owner)
         {
             foreach (Coroutine co in coroutines.ToArray()) if (ReferenceEquals(co.owner, owner)) StopCoroutine(co);
@@ -211,9 +202,6 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 }

@@ -41,10 +41,8 @@ namespace UnityEngine
         }
 
         public Transform transform => transformField;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => activeSelfField;
         public bool activeInHierarchy
         {
@@ -83,12 +81,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (Component c in components) if (!c.destroyed && c is T t) return t; return default; }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -102,7 +94,6 @@ namespace UnityEngine
             Gather(this, includeInactive, list, true);
             return list.Count > 0 ? list[0] : default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -118,7 +109,6 @@ namespace UnityEngine
                 if (Gather(child.gameObject, includeInactive, into, firstOnly) && firstOnly) return true;
             return false;
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = transformField; !(t is null); t = t.parentField)
@@ -138,19 +128,13 @@ namespace UnityEngine
 
         public GameObject gameObject { get => gameObjectField; internal set => gameObjectField = value; }
         public Transform transform => gameObjectField?.transformField;
-        public string tag { get => gameObjectField.tag; set => gameObjectField.tag = value; }
-        public bool CompareTag(string t) => gameObjectField.tag == t;
 
         public T GetComponent<T>() => gameObjectField.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObjectField.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObjectField.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObjectField.GetComponents<T>();
-        public T GetComponentInChildren<T>() => gameObjectField.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObjectField.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObjectField.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObjectField.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObjectField.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => gameObjectField.GetComponentInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -184,7 +168,5 @@ namespace UnityEngine
             return Frames.StartCoroutine(this, routine);
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) Frames.StopCoroutine(routine); }
-        public void StopCoroutine(IEnumerator routine) { if (routine != null) Frames.StopCoroutine(this, routine); }
-        public void StopAllCoroutines() => Frames.StopCoroutinesOf(this);
     }
 }

@@ -44,23 +44,18 @@ namespace UnityEngine
             if (t <= 0f && !Frames.InFrame) Lifecycle.DestroyNow(obj, true);
             else Frames.ScheduleDestroy(obj, Time.time + MathF.Max(0f, t));
         }
-        public static void DestroyImmediate(Object obj) { if (!IsNull(obj) && !RefuseAsset(obj)) Lifecycle.DestroyNow(obj, true); }
         private static bool RefuseAsset(Object obj)
         {
             if (!obj.isAsset) return false;
             Debug.LogError($"Destroying assets is not permitted to avoid data loss ({obj}).");
             return true;
         }
-        public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object => Cloner.Instantiate(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             Cloner.Instantiate(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Cloner.Instantiate(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Cloner.Instantiate(original, parent, true, position, rotation);
 
         // Scene objects only, on active GameObjects (disabled components included), like Unity's default.
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
@@ -96,18 +91,12 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed partial class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed partial class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public partial class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public partial class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
     public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
     [AttributeUsage(AttributeTargets.Method)]
     public partial class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeLoadType loadType { get; }
         public RuntimeInitializeOnLoadMethodAttribute() { loadType = RuntimeInitializeLoadType.AfterSceneLoad; }
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
     }
 
     // Lifecycle plumbing shared by GameObject, Frames and the cloner.

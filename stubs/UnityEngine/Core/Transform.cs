@@ -58,23 +58,12 @@ namespace UnityEngine
             Vector3 v = parentField is null ? p : parentField.InverseTransformPoint(p);
             return DivScale(Quaternion.Inverse(localRotationField) * (v - localPositionField), localScaleField);
         }
-        public Vector3 TransformVector(Vector3 v)
-        {
-            Vector3 r = localRotationField * Vector3.Scale(localScaleField, v);
-            return parentField is null ? r : parentField.TransformVector(r);
-        }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            Vector3 r = parentField is null ? v : parentField.InverseTransformVector(v);
-            return DivScale(Quaternion.Inverse(localRotationField) * r, localScaleField);
-        }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         private static Vector3 DivScale(Vector3 v, Vector3 s) =>
             new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
 
         public Transform parent { get => parentField; set => SetParent(value, true); }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p is not null && p.destroyed) p = null;
@@ -95,10 +84,6 @@ namespace UnityEngine
             Lifecycle.Refresh(gameObject);
         }
 
-        public Transform root { get { Transform t = this; while (t.parentField is not null) t = t.parentField; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentField is null ? 0 : parentField.children.IndexOf(this);
         // Path of child names separated by '/', inactive children included.
         public Transform Find(string path)
         {

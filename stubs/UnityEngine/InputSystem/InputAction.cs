@@ -13,22 +13,19 @@ namespace UnityEngine.InputSystem
         public const float PressPoint = 0.5f;   // Unity's default button press point
 
         private object value;
-        private int pressFrame, releaseFrame;
+        private int pressFrame;
 
         public InputAction(string name = null) { this.name = name; }
 
         public string name { get; }
         public InputActionPhase phase { get; private set; } = InputActionPhase.Waiting;
 
-        public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
-        public event Action<CallbackContext> canceled;
 
         public TValue ReadValue<TValue>() where TValue : struct => Convert<TValue>(value, name);
 
         public bool IsPressed() => Magnitude(value) >= PressPoint;
         public bool WasPressedThisFrame() => InputFrame.IsThisFrame(pressFrame);
-        public bool WasReleasedThisFrame() => InputFrame.IsThisFrame(releaseFrame);
 
         // Stand-in: the player holds the action's control at a value (a Vector2 for a stick or
         // WASD, a float or bool for a button; null means a fully pressed button). Holding again
@@ -42,7 +39,6 @@ namespace UnityEngine.InputSystem
             if (!wasActuated && Magnitude(this.value) > 0f)
             {
                 phase = InputActionPhase.Started;
-                started?.Invoke(new CallbackContext(InputActionPhase.Started, this));
             }
             if (Magnitude(this.value) > 0f)
             {
@@ -54,12 +50,8 @@ namespace UnityEngine.InputSystem
         // Stand-in: the player lets go.
         public void Release()
         {
-            bool wasPressed = IsPressed();
-            bool wasActuated = Magnitude(value) > 0f;
             value = null;
-            if (wasPressed) releaseFrame = InputFrame.Next;
             phase = InputActionPhase.Waiting;
-            if (wasActuated) canceled?.Invoke(new CallbackContext(InputActionPhase.Canceled, this));
         }
 
         private static float Magnitude(object v) => v switch
@@ -97,10 +89,7 @@ namespace UnityEngine.InputSystem
 
             public InputAction action { get; }
             public InputActionPhase phase { get; }
-            public bool started => phase == InputActionPhase.Started;
             public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
-            public TValue ReadValue<TValue>() where TValue : struct => Convert<TValue>(value, action?.name);
         }
     }
 

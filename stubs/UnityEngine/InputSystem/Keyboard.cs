@@ -22,8 +22,8 @@ namespace UnityEngine.InputSystem
 
     // The "this frame" rule shared by keys and actions. Unity reads input at the start of a frame,
     // so a press or release, whether made between frames (a test) or during a frame, is seen by the
-    // NEXT frame: it is stamped with Time.frameCount + 1, and wasPressedThisFrame /
-    // wasReleasedThisFrame are true exactly while Time.frameCount equals that stamp. Held state
+    // NEXT frame: it is stamped with Time.frameCount + 1, and wasPressedThisFrame is true
+    // exactly while Time.frameCount equals that stamp. Held state
     // (isPressed) changes at once.
     internal static class InputFrame
     {
@@ -59,14 +59,12 @@ namespace UnityEngine.InputSystem.Controls
 {
     public partial class KeyControl
     {
-        private int pressFrame, releaseFrame;
+        private int pressFrame;
 
-        public KeyControl(Key key) { keyCode = key; }
+        public KeyControl(Key key) { }
 
-        public Key keyCode { get; }
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame => InputFrame.IsThisFrame(pressFrame);
-        public bool wasReleasedThisFrame => InputFrame.IsThisFrame(releaseFrame);
 
         // Pressing a held key, or releasing a key that is up, changes nothing.
         internal void Press()
@@ -80,7 +78,6 @@ namespace UnityEngine.InputSystem.Controls
         {
             if (!isPressed) return;
             isPressed = false;
-            releaseFrame = InputFrame.Next;
         }
     }
 }

@@ -20,14 +20,13 @@ namespace UnityEngine
     public partial class AudioClip : Object
     {
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create needs positive samples, channels and frequency");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            return new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
         }
     }
 
@@ -67,15 +66,10 @@ namespace UnityEngine
 
         // Play state: not serialized, so a clone starts silent.
         private bool playing;
-        private AudioClip playingClip;
         private float endsAt;
 
-        // Stand-in only: every clip PlayOneShot played, with its volume scale, oldest first.
+        // Stand-in only: every clip PlayOneShot played, oldest first.
         public List<AudioClip> OneShots { get; } = new List<AudioClip>();
-        public List<float> OneShotVolumes { get; } = new List<float>();
-
-        // Stand-in only: the clip Play started, while it is playing (looping or not yet finished).
-        public AudioClip PlayingClip => isPlaying ? playingClip : null;
 
         // A non-looping clip plays for its length at the pitch it started with; a disabled or
         // inactive source plays nothing.
@@ -85,14 +79,12 @@ namespace UnityEngine
         {
             if (!isActiveAndEnabled || m_Clip == null) return;   // Unity: can not play a disabled audio source
             playing = true;
-            playingClip = m_Clip;
             endsAt = Time.time + m_Clip.length / Mathf.Max(Mathf.Abs(m_Pitch), 0.01f);
         }
 
         public void Stop()
         {
             playing = false;
-            playingClip = null;
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -101,7 +93,6 @@ namespace UnityEngine
         {
             if (clip == null || !isActiveAndEnabled) return;
             OneShots.Add(clip);
-            OneShotVolumes.Add(volumeScale);
         }
 
         // Unity plays a play-on-awake source when it becomes enabled, and stops it when disabled.

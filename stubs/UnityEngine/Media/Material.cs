@@ -46,10 +46,8 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
         public void SetTextureScale(string name, Vector2 value) => textureScales[name] = value;
-        public Vector2 GetTextureScale(string name) => textureScales.TryGetValue(name, out Vector2 s) ? s : new Vector2(1f, 1f);
     }
 }

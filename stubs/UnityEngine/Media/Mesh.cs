@@ -12,7 +12,7 @@ namespace UnityEngine
         private readonly List<int[]> submeshes = new List<int[]> { new int[0] };
 
         // Unreadable meshes answer empty arrays, as Unity does (with its error). The bundle stand-in
-        // sets this; scripts make a mesh unreadable with UploadMeshData(true).
+        // sets this.
         public bool isReadable { get; internal set; } = true;
 
         public Vector3[] vertices
@@ -27,8 +27,6 @@ namespace UnityEngine
             set => uvData = value == null ? new Vector2[0] : (Vector2[])value.Clone();
         }
 
-        public int vertexCount => vertexData.Length;
-
         public int subMeshCount
         {
             get => submeshes.Count;
@@ -37,23 +35,6 @@ namespace UnityEngine
                 if (value < 0) throw new ArgumentOutOfRangeException(nameof(value));
                 while (submeshes.Count > value) submeshes.RemoveAt(submeshes.Count - 1);
                 while (submeshes.Count < value) submeshes.Add(new int[0]);
-            }
-        }
-
-        // All submeshes' triangles one after another; setting it makes a single submesh.
-        public int[] triangles
-        {
-            get
-            {
-                if (!isReadable) return new int[0];
-                var all = new List<int>();
-                foreach (var s in submeshes) all.AddRange(s);
-                return all.ToArray();
-            }
-            set
-            {
-                submeshes.Clear();
-                submeshes.Add(value == null ? new int[0] : (int[])value.Clone());
             }
         }
 
@@ -74,57 +55,24 @@ namespace UnityEngine
                 throw new IndexOutOfRangeException($"Failed getting triangles. Submesh index {submesh} is out of bounds.");
             return isReadable ? (int[])submeshes[submesh].Clone() : new int[0];
         }
-
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable) isReadable = false;
-        }
-
-        // A readable copy, as Unity makes for MeshFilter.mesh.
-        internal Mesh Copy()
-        {
-            var copy = new Mesh { name = name, vertexData = vertexData, uvData = uvData };
-            copy.submeshes.Clear();
-            copy.submeshes.AddRange(submeshes);
-            return copy;
-        }
     }
 
     public partial class MeshFilter : Component
     {
         [SerializeField] private Mesh m_Mesh;
-        private bool ownsMesh;
 
         public Mesh sharedMesh
         {
             get => m_Mesh;
-            set { m_Mesh = value; ownsMesh = false; }
-        }
-
-        // The filter's own copy of its mesh, made on first use.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !ownsMesh)
-                {
-                    m_Mesh = m_Mesh.Copy();
-                    m_Mesh.name += " Instance";
-                    ownsMesh = true;
-                }
-                return m_Mesh;
-            }
-            set => sharedMesh = value;
+            set { m_Mesh = value; }
         }
     }
 
     public partial class Renderer : Component
     {
         [SerializeField] private Material[] m_Materials = new Material[0];
-        [SerializeField] private bool m_Enabled = true;
         [SerializeField] private UnityEngine.Rendering.ShadowCastingMode m_CastShadows = UnityEngine.Rendering.ShadowCastingMode.On;
 
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
 
         // Getter hands back a copy of the array and the setter stores a copy, as Unity does.
@@ -142,21 +90,6 @@ namespace UnityEngine
                 if (m_Materials.Length == 0) m_Materials = new Material[1];
                 m_Materials[0] = value;
             }
-        }
-
-        // The renderer's own copy of its first material, made on first use.
-        private Material instanced;
-        public Material material
-        {
-            get
-            {
-                Material shared = sharedMaterial;
-                if (shared == null || shared == instanced) return shared;
-                instanced = new Material(shared) { name = shared.name + " (Instance)" };
-                m_Materials[0] = instanced;
-                return instanced;
-            }
-            set => sharedMaterial = value;
         }
     }
 

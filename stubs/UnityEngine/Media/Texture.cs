@@ -23,22 +23,14 @@ namespace UnityEngine
         private readonly Color[] pixels;
 
         public TextureFormat format { get; }
-        public bool mipChain { get; }
-        public bool linear { get; }
-        // Stand-in only: how often Apply was called and whether the last one updated mipmaps.
-        public int ApplyCount { get; private set; }
-        public bool MipmapsUpdated { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D size must be positive");
             this.width = width;
             this.height = height;
             format = textureFormat;
-            this.mipChain = mipChain;
-            this.linear = linear;
             pixels = new Color[width * height];
         }
 
@@ -73,59 +65,9 @@ namespace UnityEngine
                 pixels[i] = Stored(new Color(colors[i].r / 255f, colors[i].g / 255f, colors[i].b / 255f, colors[i].a / 255f));
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            pixels[Index(x, y)] = Stored(color);
-        }
-
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            return (Color[])pixels.Clone();
-        }
-
-        public Color32[] GetPixels32()
-        {
-            CheckReadable();
-            var result = new Color32[pixels.Length];
-            for (int i = 0; i < pixels.Length; i++) result[i] = To32(pixels[i]);
-            return result;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return pixels[Index(x, y)];
-        }
-
-        // Wrap mode decides out-of-range coordinates, as Unity does for GetPixel.
-        private int Index(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat)
-            {
-                x = ((x % width) + width) % width;
-                y = ((y % height) + height) % height;
-            }
-            else
-            {
-                x = Math.Clamp(x, 0, width - 1);
-                y = Math.Clamp(y, 0, height - 1);
-            }
-            return y * width + x;
-        }
-
-        private static Color32 To32(Color c)
-        {
-            static byte B(float v) => (byte)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
-            return new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             CheckReadable();
-            ApplyCount++;
-            MipmapsUpdated = updateMipmaps && mipChain;
             if (makeNoLongerReadable) isReadable = false;
         }
     }
@@ -133,9 +75,6 @@ namespace UnityEngine
     public partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }  // in pixels, as Unity gives it
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
@@ -143,9 +82,6 @@ namespace UnityEngine
             return new Sprite
             {
                 texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
             };
         }
     }

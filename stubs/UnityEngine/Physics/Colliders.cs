@@ -29,8 +29,6 @@ namespace UnityEngine
             }
         }
 
-        public Bounds bounds => GetBox(out OBox box) ? box.Aabb() : new Bounds(transform.position, Vector3.zero);
-
         // Enabled and on an active object: seen by queries and the simulation.
         internal bool Live => m_Enabled && gameObject != null && gameObject.activeInHierarchy;
 
@@ -127,8 +125,6 @@ namespace UnityEngine
         }
 
         public Vector3 Corner(int i) => ToWorld(new Vector3((i & 1) != 0 ? Half.x : -Half.x, (i & 2) != 0 ? Half.y : -Half.y, (i & 4) != 0 ? Half.z : -Half.z));
-
-        public Bounds Aabb() => new Bounds(Center, new Vector3(Radius(Vector3.right), Radius(Vector3.up), Radius(Vector3.forward)) * 2f);
 
         public bool AabbNear(OBox o, float margin) =>
             Math.Abs(Center.x - o.Center.x) <= Radius(Vector3.right) + o.Radius(Vector3.right) + margin

@@ -14,18 +14,9 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
-        private static readonly int[] ignoredLayers = new int[32];   // bit b of [a]: layers a and b never touch
         private static HashSet<(int, int)> touching = new HashSet<(int, int)>();
         private const float ContactMargin = 0.02f;
         private const float Friction = 0.5f;
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (ignore) { ignoredLayers[layer1] |= 1 << layer2; ignoredLayers[layer2] |= 1 << layer1; }
-            else { ignoredLayers[layer1] &= ~(1 << layer2); ignoredLayers[layer2] &= ~(1 << layer1); }
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (ignoredLayers[layer1] & (1 << layer2)) != 0;
 
         // ------------------------------------------------------------ queries
 
@@ -40,10 +31,6 @@ namespace UnityEngine
                 if (c.GetBox(out OBox box)) yield return (c, box);
             }
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -74,23 +61,12 @@ namespace UnityEngine
             return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
         }
 
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents) => CheckBox(center, halfExtents, Quaternion.identity);
-
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             foreach (Collider _ in BoxHits(center, halfExtents, orientation, layerMask, queryTriggerInteraction)) return true;
             return false;
         }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            new List<Collider>(BoxHits(center, halfExtents, orientation, layerMask, queryTriggerInteraction)).ToArray();
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results) =>
-            OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -145,7 +121,6 @@ namespace UnityEngine
         static partial void OnReset()
         {
             touching = new HashSet<(int, int)>();
-            Array.Clear(ignoredLayers, 0, ignoredLayers.Length);
             gravity = new Vector3(0f, -9.81f, 0f);
             queriesHitTriggers = true;
         }
@@ -215,7 +190,6 @@ namespace UnityEngine
         private static bool CanTouch(Solid a, Solid b)
         {
             int la = a.Collider.gameObject.layer, lb = b.Collider.gameObject.layer;
-            if ((ignoredLayers[la] & (1 << lb)) != 0) return false;
             if ((a.Collider.excludeLayers & (1 << lb)) != 0 || (b.Collider.excludeLayers & (1 << la)) != 0) return false;
             // Nothing collides with its own body's hierarchy.
             if (a.Body != null && Under(b.Collider.transform, a.Body.transform)) return false;

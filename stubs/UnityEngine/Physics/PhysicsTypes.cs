@@ -9,7 +9,6 @@ namespace UnityEngine
     public partial struct LayerMask
     {
         private int mask;
-        public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int m) => new LayerMask { mask = m };
     }
@@ -21,17 +20,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => hitCollider;
-        public Rigidbody rigidbody => hitCollider != null ? hitCollider.attachedRigidbody : null;
-        // As Unity: the rigidbody's transform if the collider belongs to one, else the collider's own.
-        public Transform transform
-        {
-            get
-            {
-                if (hitCollider == null) return null;
-                Rigidbody body = hitCollider.attachedRigidbody;
-                return body != null ? body.transform : hitCollider.transform;
-            }
-        }
     }
 
     public partial struct ContactPoint
@@ -42,9 +30,6 @@ namespace UnityEngine
         public Vector3 point => contactPoint;
         // Points away from the other collider, towards the one receiving the message.
         public Vector3 normal => contactNormal;
-        public float separation => contactSeparation;
-        public Collider thisCollider => self;
-        public Collider otherCollider => other;
     }
 
     // Seen from one side of a contact: every member describes the OTHER collider.
@@ -55,13 +40,9 @@ namespace UnityEngine
         internal ContactPoint[] contactPoints = new ContactPoint[0];
 
         public Collider collider => otherCollider;
-        public GameObject gameObject => otherCollider != null ? otherCollider.gameObject : null;
-        public Transform transform => rigidbody != null ? rigidbody.transform : otherCollider != null ? otherCollider.transform : null;
-        public Rigidbody rigidbody => otherCollider != null ? otherCollider.attachedRigidbody : null;
         public Vector3 relativeVelocity => relVelocity;
         public Vector3 impulse => totalImpulse;
         public int contactCount => contactPoints.Length;
-        public ContactPoint[] contacts => (ContactPoint[])contactPoints.Clone();
         public ContactPoint GetContact(int index) => contactPoints[index];
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
         internal Vector3 kinematicVelocity;           // how fast MovePosition carried a kinematic body last step
 
         public float mass { get => m_Mass; set => m_Mass = Math.Max(1e-7f, value); }
-        public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
         public bool isKinematic
         {
             get => m_IsKinematic;

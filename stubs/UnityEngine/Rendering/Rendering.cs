@@ -28,7 +28,6 @@ namespace UnityEngine.Rendering.HighDefinition
             set { Light l = Legacy; if (l != null) l.intensity = value; else m_Intensity = value; }
         }
 
-        public bool shadowsEnabled { get { Light l = Legacy; return l != null ? l.shadows != LightShadows.None : m_Shadows; } }
 
         public void EnableShadows(bool enabled)
         {
