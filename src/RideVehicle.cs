@@ -1488,8 +1488,8 @@ namespace LethalBikesAndCarts
                 selfDestructRoutine = null;
             }
             ReleaseAllTowedOnServer();
-            if (!selfDestruct) KickEveryoneOnServer(true);
             BreakClientRpc(selfDestruct);
+            if (!selfDestruct) KickEveryoneOnServer(true);
             StartCoroutine(ExplodeAfter(selfDestruct ? 0f : 3f));
         }
 

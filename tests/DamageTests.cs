@@ -50,6 +50,7 @@ public class DamageTests
         Assert.True(bike.IsBroken);
         Assert.False(bike.HasDriver);
         Assert.False(player.inVehicleAnimation);
+        Assert.Contains(HUDManager.Instance.Tips, tip => tip.Body == "It's on fire and about to blow up!" && tip.IsWarning);
         Assert.True(Burning(bike));
         Assert.Contains("ENGINE FAILURE", bike.GetComponentInChildren<TextMeshProUGUI>(true).text);
         Assert.Empty(Landmine.Explosions);
