@@ -9,8 +9,6 @@ using Xunit;
 
 public class DrivingTests
 {
-    private static InputAction Action(string name) => IngamePlayerSettings.Instance.playerInput.actions.FindAction(name);
-
     private static void Tap(Key key) { Keyboard.current.Press(key); Frames.Run(1); Keyboard.current.Release(key); }
 
     private static float Kmh(RideVehicle v) => Vector3.Dot(v.body.velocity, v.transform.forward) * 3.6f;
@@ -37,7 +35,7 @@ public class DrivingTests
         Assert.Contains("Low / high beams : [Left] / [Right]", dash);
         Assert.Contains("Horn : [H]", dash);
 
-        Action("Move").Hold(new Vector2(0f, 1f));
+        Game.Action("Move").Hold(new Vector2(0f, 1f));
         Frames.RunSeconds(2f);
         Assert.InRange(Kmh(bike), 38f, 40.5f);
         Assert.Contains("40</size>", Screen(bike));
@@ -49,16 +47,16 @@ public class DrivingTests
         Assert.Contains("GEAR 2/3", Screen(bike));
         Assert.InRange(bike.transform.position.y, -0.05f, 0.05f);
 
-        Action("Move").Hold(new Vector2(1f, 1f));
+        Game.Action("Move").Hold(new Vector2(1f, 1f));
         Frames.RunSeconds(1f);
         Assert.InRange(bike.transform.eulerAngles.y, 30f, 120f);
         Assert.InRange(bike.model.localEulerAngles.z, 335f, 345f);   // leans 20 degrees into the right turn
 
-        Action("Move").Release();
-        Action("Sprint").Hold();
+        Game.Action("Move").Release();
+        Game.Action("Sprint").Hold();
         Frames.RunSeconds(2f);
         Assert.InRange(Kmh(bike), -0.5f, 0.5f);
-        Action("Sprint").Release();
+        Game.Action("Sprint").Release();
 
         Tap(Key.LeftArrow);
         Frames.RunSeconds(0.2f);
@@ -82,7 +80,7 @@ public class DrivingTests
         Frames.RunSeconds(0.5f);
         Assert.False(horn.isPlaying);
 
-        Action("Jump").Hold();
+        Game.Action("Jump").Hold();
         Frames.Run(2);
         Assert.False(player.inVehicleAnimation);
         Assert.True(Vector3.Distance(bike.exitPoints[0].position + Vector3.up * 0.05f, player.transform.position) < 0.03f);
@@ -99,7 +97,7 @@ public class DrivingTests
         PlayerControllerB player = Game.Start("[Motorbike]\nTop speed per gear in kmh = 20,30,40\n");
         RideVehicle bike = Game.Summon(Game.Hold<VehicleKeysItem>(player, "Motorbike keys"));
         bike.driverTrigger.Interact(player.thisPlayerBody);
-        Action("Move").Hold(new Vector2(0f, 1f));
+        Game.Action("Move").Hold(new Vector2(0f, 1f));
         Frames.RunSeconds(1.5f);
         Assert.InRange(Kmh(bike), 19f, 20.5f);
         Tap(Key.UpArrow);
@@ -110,7 +108,7 @@ public class DrivingTests
         Assert.InRange(Kmh(bike), 19f, 21f);
         Assert.Contains("GEAR 1/3", Screen(bike));
 
-        Action("Move").Hold(new Vector2(0f, -1f));
+        Game.Action("Move").Hold(new Vector2(0f, -1f));
         Frames.RunSeconds(0.3f);
         Assert.InRange(Kmh(bike), 0f, 12f);   // braking first
         Frames.RunSeconds(1.5f);
@@ -119,8 +117,8 @@ public class DrivingTests
         // Shift + W + A spins it round on the spot.
         float heading = bike.transform.eulerAngles.y;
         Vector3 spot = bike.transform.position;
-        Action("Sprint").Hold();
-        Action("Move").Hold(new Vector2(-1f, 1f));
+        Game.Action("Sprint").Hold();
+        Game.Action("Move").Hold(new Vector2(-1f, 1f));
         Frames.RunSeconds(1f);
         Assert.True(Mathf.Abs(Mathf.DeltaAngle(heading, bike.transform.eulerAngles.y)) > 90f);
         Assert.True(Vector3.Distance(spot, bike.transform.position) < 2f);

@@ -9,6 +9,7 @@ using LethalBikesAndCarts;
 using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 public static class Game
@@ -51,6 +52,8 @@ public static class Game
         Frames.RunSeconds(3f);
         return RideVehicle.All.LastOrDefault();
     }
+
+    public static InputAction Action(string name) => IngamePlayerSettings.Instance.playerInput.actions.FindAction(name);
 
     public static string LastTip => HUDManager.Instance.LastTip.Body;
 

@@ -2,20 +2,17 @@
 using GameNetcodeStuff;
 using LethalBikesAndCarts;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 public class RiderTests
 {
-    static InputAction Action(string name) => IngamePlayerSettings.Instance.playerInput.actions.FindAction(name);
-
     // Points at the trigger and presses the interact key.
     static void Use(PlayerControllerB player, InteractTrigger trigger)
     {
         player.hoveringOverTrigger = trigger;
-        Action("Interact").Hold();
+        Game.Action("Interact").Hold();
         Frames.Run(1);
-        Action("Interact").Release();
+        Game.Action("Interact").Release();
         Frames.Run(1);
     }
 
@@ -74,9 +71,9 @@ public class RiderTests
             Assert.True(Off(leftFoot, cart.leftFoot) < 0.01f);
             Assert.True(Off(rightFoot, cart.rightFoot) < 0.01f);
 
-            Action("Jump").Hold();
+            Game.Action("Jump").Hold();
             Frames.Run(2);
-            Action("Jump").Release();
+            Game.Action("Jump").Release();
             Frames.Run(1);
             Assert.Equal(-1, cart.LocalSeat);
             Assert.True(Vector3.Distance(restHand, player.transform.InverseTransformPoint(leftHand.position)) < 0.001f);

@@ -103,7 +103,7 @@ public class RoundTests
         bike.driverTrigger.Interact(player.thisPlayerBody);
         Frames.Run(2);
         Vector3 start = bike.transform.position;
-        InputAction move = IngamePlayerSettings.Instance.playerInput.actions.FindAction("Move");
+        InputAction move = Game.Action("Move");
         move.Hold(new Vector2(0f, 1f));
         Keyboard.current.Press(Key.LeftArrow);
         Keyboard.current.Press(Key.H);

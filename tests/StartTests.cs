@@ -83,13 +83,9 @@ public class StartTests
         {
             string folder = Directory.CreateTempSubdirectory("lbc-plugin").FullName;
             if (contents != null) File.WriteAllText(Path.Combine(folder, "lethalbikesandcartsassets"), contents);
-            StandInGame.SetUpRound();
-            new Harmony("test").UnpatchAll("LethalBikesAndCarts");
-            BepInEx.Logging.ManualLogSource.Lines.Clear();
-            Paths.ConfigPath = folder;
             Paths.PluginPath = folder;
-            new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-            Paths.PluginPath = null;
+            try { Game.Start(); }
+            finally { Paths.PluginPath = null; }
 
             Assert.True(Game.Logged(contents == null ? "Could not load the asset bundle 'lethalbikesandcartsassets'" : "missing vehicles or items"));
             Assert.Empty(Items.ShopItems);

@@ -4,7 +4,6 @@ using GameNetcodeStuff;
 using LethalBikesAndCarts;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 public class TowTests
@@ -27,8 +26,6 @@ public class TowTests
 
     static bool ChainDrawn(RideVehicle cart, int slot) =>
         cart.GetComponentsInChildren<MeshRenderer>().Any(r => r.name.StartsWith($"ChainLink{slot}_"));
-
-    static InputAction Action(string name) => IngamePlayerSettings.Instance.playerInput.actions.FindAction(name);
 
     [Fact]
     public void FitChainsHookAnItemAndDragItBehindTheCart()
@@ -55,13 +52,13 @@ public class TowTests
         cart.driverTrigger.Interact(player.thisPlayerBody);
         Frames.Run(2);
         Vector3 canStart = can.transform.position;
-        Action("Move").Hold(new Vector2(0f, 1f));
+        Game.Action("Move").Hold(new Vector2(0f, 1f));
         for (int i = 0; i < 150; i++)
         {
             Frames.Run(1);
             Assert.True(Vector3.Distance(can.transform.position, Slot(cart, 0)) < 3.05f);
         }
-        Action("Move").Release();
+        Game.Action("Move").Release();
         Assert.True(Vector3.Distance(can.transform.position, canStart) > 3f);
         Assert.True(ChainDrawn(cart, 0));
         Assert.Empty(Frames.Errors);
@@ -166,8 +163,8 @@ public class TowTests
 
         // [E] at the hitch with the body in both hands.
         player.hoveringOverTrigger = cart.hitchTrigger;
-        Action("Interact").Hold();
-        Action("Interact").Release();
+        Game.Action("Interact").Hold();
+        Game.Action("Interact").Release();
         Frames.RunSeconds(1f);
 
         Rigidbody part = other.deadBody.bodyParts[5], hips = other.deadBody.bodyParts[0];
