@@ -28,7 +28,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
@@ -52,10 +52,7 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public override string ToString() => $"{Metadata.Name} {Metadata.Version}";
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -69,8 +66,6 @@ namespace BepInEx
 
         public PluginInfo Info => info ??= new PluginInfo
         {
-            Metadata = Metadata,
-            Instance = this,
             // Where the chainloader found the DLL: the plugin folder if one is set, else the assembly's own path.
             Location = Paths.PluginPath == null
                 ? GetType().Assembly.Location

@@ -34,8 +34,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other is object && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 
@@ -83,7 +81,10 @@ namespace BepInEx.Configuration
             if (SettingType.IsEnum) writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
         }
 
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
+        protected void OnSettingChanged()
+        {
+            if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+        }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -103,12 +104,11 @@ namespace BepInEx.Configuration
             {
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                OnSettingChanged(this);
+                OnSettingChanged();
             }
         }
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
-        public override string ToString() => $"{Definition} = {GetSerializedValue()}";
     }
 
     public class ConfigFile
@@ -148,11 +148,7 @@ namespace BepInEx.Configuration
                 }
                 var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
                 entries[configDefinition] = entry;
-                if (OrphanedEntries.TryGetValue(configDefinition, out var text))
-                {
-                    OrphanedEntries.Remove(configDefinition);
-                    entry.SetSerializedValue(text);
-                }
+                Claim(entry);
                 if (SaveOnConfigSet) Save();
                 return entry;
             }
@@ -176,22 +172,19 @@ namespace BepInEx.Configuration
                     catch (ArgumentException) { continue; }
                     OrphanedEntries[definition] = line.Substring(eq + 1).Trim();
                 }
-                // Bound entries take their values; lines nobody bound stay orphans.
-                bool save = SaveOnConfigSet;
-                SaveOnConfigSet = false;
-                try
-                {
-                    foreach (var entry in entries.Values)
-                    {
-                        if (OrphanedEntries.TryGetValue(entry.Definition, out var text))
-                        {
-                            OrphanedEntries.Remove(entry.Definition);
-                            entry.SetSerializedValue(text);
-                        }
-                    }
-                }
-                finally { SaveOnConfigSet = save; }
+                foreach (var entry in entries.Values) Claim(entry);
             }
+        }
+
+        // A bound entry takes the value of its line read from the file, without saving; lines nobody
+        // bound stay orphans.
+        private void Claim(ConfigEntryBase entry)
+        {
+            if (!OrphanedEntries.Remove(entry.Definition, out string text)) return;
+            bool save = SaveOnConfigSet;
+            SaveOnConfigSet = false;
+            try { entry.SetSerializedValue(text); }
+            finally { SaveOnConfigSet = save; }
         }
 
         public void Save()
@@ -222,11 +215,6 @@ namespace BepInEx.Configuration
                 }
                 File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
             }
-        }
-
-        internal void OnSettingChanged(object sender, ConfigEntryBase entry)
-        {
-            if (SaveOnConfigSet) Save();
         }
     }
 

@@ -18,16 +18,11 @@ namespace Unity.Netcode
         public ulong LocalClientId { get; private set; }
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
 
-        // Stand-in for starting a host: creates (or reuses) the singleton and clears the spawn table.
-        // asServer = false makes this process a plain remote client (client 1) instead.
-        public static NetworkManager StartStandIn(bool asServer = true)
+        // Stand-in for starting a host: creates the singleton (or reuses a live one).
+        public static NetworkManager StartStandIn()
         {
-            if (singleton == null)
-            {
-                singleton = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-            }
-            singleton.SpawnManager.Clear();
-            singleton.SetStandInServer(asServer);
+            if (singleton == null) singleton = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            singleton.SetStandInServer(true);
             return singleton;
         }
 
@@ -61,15 +56,5 @@ namespace Unity.Netcode
         }
 
         internal void Remove(ulong id) => SpawnedObjects.Remove(id);
-
-        internal void Clear()
-        {
-            foreach (var networkObject in SpawnedObjects.Values)
-            {
-                if (networkObject is object) networkObject.ForgetSpawn();
-            }
-            SpawnedObjects.Clear();
-            nextId = 1;
-        }
     }
 }

@@ -72,9 +72,6 @@ namespace Unity.Netcode
             IsSpawned = false;
         }
 
-        // Dropped from a cleared spawn table without callbacks.
-        internal void ForgetSpawn() => IsSpawned = false;
-
         // A spawned object whose GameObject is destroyed is despawned first, as Netcode does.
         private void OnDestroy()
         {

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public struct NetworkObjectReference : IEquatable<NetworkObjectReference>
+    public struct NetworkObjectReference
     {
         private ulong networkObjectId;
 
@@ -16,10 +16,10 @@ namespace Unity.Netcode
             networkObjectId = networkObject.NetworkObjectId;
         }
 
-        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        public bool TryGet(out NetworkObject networkObject)
         {
             networkObject = null;
-            var manager = networkManager != null ? networkManager : NetworkManager.Singleton;
+            var manager = NetworkManager.Singleton;
             if (manager == null || networkObjectId == 0) return false;
             if (!manager.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out var found) || found == null) return false;
             networkObject = found;
@@ -27,9 +27,5 @@ namespace Unity.Netcode
         }
 
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-
-        public bool Equals(NetworkObjectReference other) => networkObjectId == other.networkObjectId;
-        public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);
-        public override int GetHashCode() => networkObjectId.GetHashCode();
     }
 }

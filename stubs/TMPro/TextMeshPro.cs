@@ -5,16 +5,11 @@ using UnityEngine;
 namespace TMPro
 {
     // Values as in TextMeshPro: horizontal flags in the low byte, vertical flags above.
-    public enum VerticalAlignmentOptions { Top = 0x100, Middle = 0x200, Bottom = 0x400, Baseline = 0x800, Geometry = 0x1000, Capline = 0x2000 }
+    public enum VerticalAlignmentOptions { Top = 0x100 }
 
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 0x101, Top = 0x102, TopRight = 0x104,
-        Left = 0x201, Center = 0x202, Right = 0x204,
-        BottomLeft = 0x401, Bottom = 0x402, BottomRight = 0x404,
-    }
+    public enum TextAlignmentOptions { TopLeft = 0x101, Center = 0x202, Right = 0x204 }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextOverflowModes { Overflow = 0 }
 
     public partial class TMP_FontAsset : ScriptableObject
     {

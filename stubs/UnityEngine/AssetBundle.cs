@@ -17,10 +17,7 @@ namespace UnityEngine
             try { reader = new AssetBundleReader(File.ReadAllText(path)); }
             catch (Exception e) when (e is System.Text.Json.JsonException || e is InvalidDataException) { return null; }
 
-            bool was = AssetLoading;
-            AssetLoading = true;
-            try { return new AssetBundle { name = Path.GetFileName(path), reader = reader }; }
-            finally { AssetLoading = was; }
+            return AsAsset(() => new AssetBundle { name = Path.GetFileName(path), reader = reader });
         }
 
         // The asset of that name, built once and then shared; null if absent or of another type.

@@ -45,8 +45,6 @@ namespace UnityEngine
 
         private readonly Dictionary<string, JsonElement> assets = new Dictionary<string, JsonElement>();
         private readonly Dictionary<string, Object> built = new Dictionary<string, Object>();
-        // The components each built GameObject was given (its Transform first), for references to them.
-        private readonly Dictionary<GameObject, List<Component>> parts = new Dictionary<GameObject, List<Component>>();
 
         private static readonly Dictionary<string, List<Type>> typeIndex = new Dictionary<string, List<Type>>();
         private static readonly HashSet<Assembly> indexed = new HashSet<Assembly>();
@@ -67,14 +65,8 @@ namespace UnityEngine
         public Object Load(string name, Type wanted)
         {
             if (name == null || !assets.ContainsKey(name)) return null;
-            bool was = Object.AssetLoading;
-            Object.AssetLoading = true;
-            try
-            {
-                Object asset = Get(name);
-                return wanted.IsInstanceOfType(asset) ? asset : null;
-            }
-            finally { Object.AssetLoading = was; }
+            Object asset = Object.AsAsset(() => Get(name));
+            return wanted.IsInstanceOfType(asset) ? asset : null;
         }
 
         private Object Get(string name)
@@ -143,8 +135,6 @@ namespace UnityEngine
             if (e.TryGetProperty("rot", out JsonElement rot)) t.localEulerAngles = (Vector3)Convert(rot, typeof(Vector3), null);
             if (e.TryGetProperty("scale", out JsonElement scale)) t.localScale = (Vector3)Convert(scale, typeof(Vector3), null);
 
-            var list = new List<Component> { t };
-            parts[go] = list;
             if (e.TryGetProperty("components", out JsonElement components))
                 foreach (JsonElement c in components.EnumerateArray())
                 {
@@ -152,7 +142,6 @@ namespace UnityEngine
                     Type type = ResolveType(typeName);
                     if (!typeof(Component).IsAssignableFrom(type)) throw new InvalidDataException($"{typeName} is not a component");
                     Component added = type.IsInstanceOfType(t) ? t : go.AddComponent(type);
-                    if (!list.Contains(added)) list.Add(added);
                     pending.Add((added, c));
                 }
 
@@ -279,7 +268,6 @@ namespace UnityEngine
             if (t.IsPrimitive) return System.Convert.ChangeType(v.GetDouble(), t, CultureInfo.InvariantCulture);
             if (t == typeof(Vector2)) { float[] f = Floats(v, 2, 2); return new Vector2(f[0], f[1]); }
             if (t == typeof(Vector3)) { float[] f = Floats(v, 3, 3); return new Vector3(f[0], f[1], f[2]); }
-            if (t == typeof(Vector4)) { float[] f = Floats(v, 4, 4); return new Vector4(f[0], f[1], f[2], f[3]); }
             if (t == typeof(Color)) { float[] f = Floats(v, 3, 4); return new Color(f[0], f[1], f[2], f.Length > 3 ? f[3] : 1f); }
             if (t == typeof(Quaternion))
             {
@@ -342,7 +330,7 @@ namespace UnityEngine
 
             Type want = qualifier != null ? ResolveType(qualifier) : t;
             if (found is GameObject obj && !want.IsInstanceOfType(obj))
-                found = parts[obj].Find(c => want.IsInstanceOfType(c)) ?? throw new InvalidDataException($"'{text}' has no {want.Name}");
+                found = obj.components.Find(c => want.IsInstanceOfType(c)) ?? throw new InvalidDataException($"'{text}' has no {want.Name}");
             if (!t.IsInstanceOfType(found)) throw new InvalidDataException($"'{text}' is a {found.GetType().Name}, not a {t.Name}");
             return found;
         }

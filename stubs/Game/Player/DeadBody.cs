@@ -28,14 +28,12 @@ public partial class DeadBodyInfo : MonoBehaviour
     }
 
     // Stand-in only: a body lying at position (hips, chest, head, arms, legs: 11 parts on the
-    // ragdoll layer 20) with its grabbable item spawned beside it when the host runs.
+    // ragdoll layer) with its grabbable item spawned beside it when the host runs.
     public static DeadBodyInfo CreateStandIn(PlayerControllerB player, Vector3 position, Vector3 velocity)
     {
-        string owner = player != null ? player.playerUsername : "Player";
-        var go = new GameObject($"{owner} body") { layer = 20 };
-        go.transform.position = position;
-        Quaternion facing = player != null ? Quaternion.Euler(0f, player.transform.eulerAngles.y, 0f) : Quaternion.identity;
-        go.transform.rotation = facing;
+        string owner = player.playerUsername;
+        var go = new GameObject($"{owner} body") { layer = StandInGame.RagdollLayer };
+        go.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, player.transform.eulerAngles.y, 0f));
         DeadBodyInfo body = go.AddComponent<DeadBodyInfo>();
 
         (string Name, Vector3 At)[] parts =
@@ -49,7 +47,7 @@ public partial class DeadBodyInfo : MonoBehaviour
         body.bodyParts = new Rigidbody[parts.Length];
         for (int i = 0; i < parts.Length; i++)
         {
-            var part = new GameObject(parts[i].Name) { layer = 20 };
+            var part = new GameObject(parts[i].Name) { layer = StandInGame.RagdollLayer };
             part.transform.SetParent(go.transform, false);
             part.transform.localPosition = parts[i].At;
             part.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
@@ -59,7 +57,7 @@ public partial class DeadBodyInfo : MonoBehaviour
             body.bodyParts[i] = rigidbody;
         }
 
-        var itemObject = new GameObject($"{owner} body (item)") { layer = 6 };
+        var itemObject = new GameObject($"{owner} body (item)") { layer = StandInGame.PropsLayer };
         itemObject.transform.position = position + Vector3.up * 0.3f;
         itemObject.AddComponent<NetworkObject>();
         RagdollGrabbableObject grabbable = itemObject.AddComponent<RagdollGrabbableObject>();
@@ -68,12 +66,10 @@ public partial class DeadBodyInfo : MonoBehaviour
         properties.twoHanded = true;
         properties.weight = 1.1f;
         properties.verticalOffset = 0.2f;
-        properties.spawnPrefab = null;
         grabbable.itemProperties = properties;
         grabbable.ragdoll = body;
         body.grabBodyObject = grabbable;
-        NetworkManager manager = NetworkManager.Singleton;
-        if (manager != null && manager.IsListening && manager.IsServer) itemObject.GetComponent<NetworkObject>().Spawn();
+        if (grabbable.IsServer) grabbable.NetworkObject.Spawn();
         return body;
     }
 }

@@ -13,11 +13,9 @@ public partial class GrabbableObject : NetworkBehaviour
     public bool isHeld;
     public bool isPocketed;
     public bool isHeldByEnemy;
-    public bool heldByPlayerOnServer;
     public PlayerControllerB playerHeldBy;
     // The hand (item holder) a held item follows.
     public Transform parentObject;
-    public bool isInShipRoom;
 
     // The fall from startFallingPosition to targetFloorPosition, both in the parent's local space;
     // fallTime runs from 0 (start) to 1 (landed).
@@ -35,12 +33,11 @@ public partial class GrabbableObject : NetworkBehaviour
         get
         {
             int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : ~0;
-            return mask & ~((1 << 3) | (1 << 6) | (1 << 20));
+            return mask & ~((1 << StandInGame.PlayersLayer) | (1 << StandInGame.PropsLayer) | (1 << StandInGame.RagdollLayer));
         }
     }
 
-    private bool IsHeldByLocalPlayer => playerHeldBy != null && GameNetworkManager.Instance != null
-                                        && playerHeldBy == GameNetworkManager.Instance.localPlayerController;
+    private bool IsHeldByLocalPlayer => playerHeldBy != null && playerHeldBy.IsLocalPlayer;
 
     // A new item that nothing has given a fall yet drops to the floor under it.
     public virtual void Start()
@@ -95,12 +92,17 @@ public partial class GrabbableObject : NetworkBehaviour
     // Starts a fall from here to the floor below (raised by verticalOffset); stays put over no floor.
     public void FallToGround()
     {
-        Vector3 here = transform.position;
-        Vector3 target = here;
-        if (Physics.Raycast(here + Vector3.up * 0.1f, Vector3.down, out RaycastHit hit, 80f, FloorMask, QueryTriggerInteraction.Ignore))
+        Vector3 target = transform.position;
+        if (Physics.Raycast(target + Vector3.up * 0.1f, Vector3.down, out RaycastHit hit, 80f, FloorMask, QueryTriggerInteraction.Ignore))
             target = hit.point + Vector3.up * (itemProperties != null ? itemProperties.verticalOffset : 0f);
+        FallTo(target);
+    }
+
+    // Starts a fall from here to the world point target.
+    internal void FallTo(Vector3 target)
+    {
         Transform parent = transform.parent;
-        startFallingPosition = parent != null ? parent.InverseTransformPoint(here) : here;
+        startFallingPosition = parent != null ? parent.InverseTransformPoint(transform.position) : transform.position;
         targetFloorPosition = parent != null ? parent.InverseTransformPoint(target) : target;
         fallTime = 0f;
         hasHitGround = false;

@@ -40,8 +40,6 @@ public partial class InteractTrigger : MonoBehaviour
     public InteractEvent onCancelAnimation = new InteractEvent();
     public InteractEventFloat holdingInteractEvent = new InteractEventFloat();
 
-    // The player currently in this trigger's special animation.
-
     public void Interact(Transform playerTransform)
     {
         if (!interactable || playerTransform == null) return;
@@ -66,7 +64,7 @@ public partial class InteractTrigger : MonoBehaviour
 
         // The player's own client runs onInteractEarly and onInteract; other clients only see
         // onInteractEarlyOtherClients.
-        bool local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController == player : player.IsOwner;
+        bool local = GameNetworkManager.Instance != null ? player.IsLocalPlayer : player.IsOwner;
         if (local) onInteractEarly?.Invoke(player);
         else onInteractEarlyOtherClients?.Invoke(player);
         if (player.currentTriggerInAnimationWith != this) return;   // cancelled meanwhile

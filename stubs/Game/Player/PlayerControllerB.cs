@@ -64,18 +64,11 @@ namespace GameNetcodeStuff
         private Coroutine grabObjectCoroutine;
         private InputAction interactAction;
 
-        private bool IsLocalPlayer => GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this;
-
-        private void Awake()
-        {
-            if (thisPlayerBody == null) thisPlayerBody = transform;
-            if (ItemSlots == null || ItemSlots.Length == 0) ItemSlots = new GrabbableObject[4];
-        }
+        internal bool IsLocalPlayer => GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this;
 
         // The local player's [E] is the settings' "Interact" action, when it has one.
         private void Start()
         {
-            if (quickMenuManager == null) quickMenuManager = FindObjectOfType<QuickMenuManager>();
             InputActionAsset actions = IngamePlayerSettings.Instance != null && IngamePlayerSettings.Instance.playerInput != null
                 ? IngamePlayerSettings.Instance.playerInput.actions : null;
             interactAction = IsOwner && actions != null ? actions.FindAction("Interact") : null;
@@ -136,10 +129,9 @@ namespace GameNetcodeStuff
             if (trigger != null) trigger.EndSpecialAnimation(this);
         }
 
-        public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
+        public void TeleportPlayer(Vector3 pos)
         {
             transform.position = pos;
-            if (withRotation) transform.rotation = Quaternion.Euler(0f, rot, 0f);
         }
 
         // ------------------------------------------------------------ damage
@@ -149,11 +141,10 @@ namespace GameNetcodeStuff
         {
             if (isPlayerDead || !isPlayerControlled) return;
             health = Mathf.Clamp(health - damageNumber, 0, 100);
-            if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
+            if (health <= 0) KillPlayer(force, true, causeOfDeath);
         }
 
-        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown,
-            int deathAnimation = 0, Vector3 positionOffset = default)
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown)
         {
             if (isPlayerDead) return;
             isPlayerDead = true;
@@ -164,7 +155,7 @@ namespace GameNetcodeStuff
             CancelSpecialTriggerAnimations();
             DropAllHeldItems();
             if (thisController != null) thisController.enabled = false;
-            if (spawnBody) deadBody = DeadBodyInfo.CreateStandIn(this, transform.position + positionOffset, bodyVelocity);
+            if (spawnBody) deadBody = DeadBodyInfo.CreateStandIn(this, transform.position, bodyVelocity);
         }
 
         // ------------------------------------------------------------ grabbing (PlayerGrab drives these)
@@ -191,8 +182,7 @@ namespace GameNetcodeStuff
                 && networkObject.GetComponent<GrabbableObject>() is GrabbableObject item && item != null
                 && item.grabbable && !item.isHeld && !item.isHeldByEnemy)
             {
-                if (networkObject.IsSpawned && networkObject.OwnerClientId != actualClientId) networkObject.ChangeOwnership(actualClientId);
-                item.heldByPlayerOnServer = true;
+                if (networkObject.IsSpawned) networkObject.ChangeOwnership(actualClientId);
                 return;
             }
             grabInvalidated = true;
@@ -210,7 +200,6 @@ namespace GameNetcodeStuff
                     carryWeight = Mathf.Clamp(carryWeight - (item.itemProperties.weight - 1f), 1f, 10f);
                 twoHanded = currentlyHeldObjectServer != null && currentlyHeldObjectServer.itemProperties != null
                             && currentlyHeldObjectServer.itemProperties.twoHanded;
-                if (item != null) item.heldByPlayerOnServer = false;
             }
             else
             {
@@ -234,7 +223,6 @@ namespace GameNetcodeStuff
             item.parentObject = IsLocalPlayer && localItemHolder != null ? localItemHolder : serverItemHolder != null ? serverItemHolder : transform;
             item.isHeld = true;
             item.isPocketed = false;
-            item.heldByPlayerOnServer = true;
             item.playerHeldBy = this;
             item.hasHitGround = false;
             item.reachedFloorTarget = false;
@@ -257,26 +245,19 @@ namespace GameNetcodeStuff
 
         // ------------------------------------------------------------ dropping
 
-        // Drops the item in hand: it falls to placePosition (in parentObjectTo's space when given),
-        // or to the floor under it.
+        // Drops the item in hand: it falls to placePosition, or to the floor under it. src passes no
+        // parent object, so parentObjectTo and matchRotationOfParent go unused here.
         public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true)
         {
             GrabbableObject item = currentlyHeldObjectServer;
-            if (item == null) return;
-            Transform parent = parentObjectTo != null ? parentObjectTo.transform : null;
-            Vector3 target = placeObject ? (parent != null ? parent.TransformPoint(placePosition) : placePosition) : FloorBelow(item);
-            Drop(item, parent, target);
-            if (placeObject && parent != null && matchRotationOfParent) item.transform.rotation = parent.rotation;
+            if (item != null) Drop(item, placeObject ? placePosition : FloorBelow(item));
         }
 
-        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false)
+        public void DropAllHeldItems()
         {
-            for (int i = 0; i < ItemSlots.Length; i++)
-            {
-                GrabbableObject item = ItemSlots[i];
-                if (item != null) Drop(item, null, itemsFall ? FloorBelow(item) : item.transform.position);
-            }
-            if (ItemOnlySlot != null) Drop(ItemOnlySlot, null, FloorBelow(ItemOnlySlot));
+            foreach (GrabbableObject item in ItemSlots)
+                if (item != null) Drop(item, FloorBelow(item));
+            if (ItemOnlySlot != null) Drop(ItemOnlySlot, FloorBelow(ItemOnlySlot));
         }
 
         // Uses up the item in hand: out of the slot and despawned.
@@ -286,33 +267,29 @@ namespace GameNetcodeStuff
             if (item == null) return;
             RemoveFromSlots(item);
             equippedUsableItemQE = false;
-            item.isHeld = false;
-            item.isPocketed = false;
-            item.heldByPlayerOnServer = false;
-            item.playerHeldBy = null;
-            item.parentObject = null;
+            LetGo(item);
             NetworkObject networkObject = item.NetworkObject;
             if (networkObject != null && networkObject.IsSpawned && IsServer) networkObject.Despawn();
             else Destroy(item.gameObject);
         }
 
-        private void Drop(GrabbableObject item, Transform parent, Vector3 target)
+        private void Drop(GrabbableObject item, Vector3 target)
         {
             RemoveFromSlots(item);
             item.DiscardItem();
             item.EnablePhysics(true);
+            LetGo(item);
+            item.transform.SetParent(null, true);
+            item.floorYRot = -1;
+            item.FallTo(target);
+        }
+
+        private static void LetGo(GrabbableObject item)
+        {
             item.parentObject = null;
             item.isHeld = false;
             item.isPocketed = false;
-            item.heldByPlayerOnServer = false;
             item.playerHeldBy = null;
-            item.transform.SetParent(parent, true);
-            item.startFallingPosition = parent != null ? parent.InverseTransformPoint(item.transform.position) : item.transform.position;
-            item.targetFloorPosition = parent != null ? parent.InverseTransformPoint(target) : target;
-            item.floorYRot = -1;
-            item.fallTime = 0f;
-            item.hasHitGround = false;
-            item.reachedFloorTarget = false;
         }
 
         // Takes the item out of its slot; if it was in hand, the hand is empty and its weight and tips go.

@@ -8,19 +8,15 @@ public partial class IngamePlayerSettings : MonoBehaviour
     public static IngamePlayerSettings Instance;
     public PlayerInput playerInput;
 
-    // Without actions of its own it gets the game's Move, Sprint, Jump and Interact.
+    // Its input has the game's Move, Sprint, Jump and Interact actions.
     private void Awake()
     {
         Instance = this;
-        if (playerInput == null) playerInput = GetComponent<PlayerInput>();
-        if (playerInput == null) playerInput = gameObject.AddComponent<PlayerInput>();
-        if (playerInput.actions == null)
-        {
-            InputActionAsset actions = ScriptableObject.CreateInstance<InputActionAsset>();
-            actions.name = "InputActions";
-            foreach (string action in new[] { "Move", "Sprint", "Jump", "Interact" }) actions.AddAction(action);
-            playerInput.actions = actions;
-        }
+        playerInput = gameObject.AddComponent<PlayerInput>();
+        InputActionAsset actions = ScriptableObject.CreateInstance<InputActionAsset>();
+        actions.name = "InputActions";
+        foreach (string action in new[] { "Move", "Sprint", "Jump", "Interact" }) actions.AddAction(action);
+        playerInput.actions = actions;
     }
 }
 

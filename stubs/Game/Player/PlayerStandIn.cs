@@ -13,12 +13,11 @@ namespace GameNetcodeStuff
 
         // Rest pose of the bones and the camera container, as the animation would put them back each frame.
         private readonly List<(Transform Bone, Vector3 Position, Quaternion Rotation)> restPose = new List<(Transform, Vector3, Quaternion)>();
-        private bool restPoseTaken;
 
-        // A standing player at the origin, facing +z, on layer 3, spawned (and owned by clientId) when the host runs.
+        // A standing player at the origin, facing +z, on the players layer, spawned (and owned by clientId) when the host runs.
         public static PlayerControllerB CreateStandIn(int clientId, string username)
         {
-            var go = new GameObject(string.IsNullOrEmpty(username) ? $"Player ({clientId})" : username) { layer = 3, tag = "Player" };
+            var go = new GameObject(username) { layer = StandInGame.PlayersLayer };
             Transform root = go.transform;
             go.AddComponent<NetworkObject>();
             var controller = go.AddComponent<CharacterController>();
@@ -56,7 +55,7 @@ namespace GameNetcodeStuff
             PlayerControllerB player = go.AddComponent<PlayerControllerB>();
             player.playerClientId = (ulong)clientId;
             player.actualClientId = (ulong)clientId;
-            player.playerUsername = string.IsNullOrEmpty(username) ? $"Player #{clientId}" : username;
+            player.playerUsername = username;
             player.thisPlayerBody = root;
             player.thisController = controller;
             player.playerBodyAnimator = animator;
@@ -66,24 +65,20 @@ namespace GameNetcodeStuff
             player.localItemHolder = Child(armsRightHand, "LocalItemHolder", Vector3.zero);
             player.serverItemHolder = Child(bodyRightHand, "ServerItemHolder", Vector3.zero);
             player.cursorIcon = cursor.AddComponent<Image>();
-            player.ItemSlots = new GrabbableObject[4];
             player.quickMenuManager = FindObjectOfType<QuickMenuManager>();
-            if (player.quickMenuManager == null) player.quickMenuManager = new GameObject("QuickMenuManager").AddComponent<QuickMenuManager>();
             player.TakeRestPose();
 
-            NetworkManager manager = NetworkManager.Singleton;
-            NetworkObject networkObject = go.GetComponent<NetworkObject>();
-            if (manager != null && manager.IsListening && manager.IsServer)
+            if (player.IsServer)
             {
-                networkObject.Spawn();
-                if (networkObject.OwnerClientId != (ulong)clientId) networkObject.ChangeOwnership((ulong)clientId);
+                player.NetworkObject.Spawn();
+                player.NetworkObject.ChangeOwnership((ulong)clientId);
             }
             return player;
         }
 
         private static Transform Child(Transform parent, string name, Vector3 localPosition)
         {
-            var go = new GameObject(name) { layer = 3 };
+            var go = new GameObject(name) { layer = StandInGame.PlayersLayer };
             go.transform.SetParent(parent, false);
             go.transform.localPosition = localPosition;
             return go.transform;
@@ -110,7 +105,6 @@ namespace GameNetcodeStuff
         private void TakeRestPose()
         {
             restPose.Clear();
-            restPoseTaken = true;
             if (cameraContainerTransform != null)
                 restPose.Add((cameraContainerTransform, cameraContainerTransform.localPosition, cameraContainerTransform.localRotation));
             foreach (Transform rig in new[] { playerBodyAnimator != null ? playerBodyAnimator.transform : null, playerModelArmsMetarig })
@@ -125,7 +119,6 @@ namespace GameNetcodeStuff
         // camera container keeps any rotation set on it (the look), only its place is put back.
         private void RestorePose()
         {
-            if (!restPoseTaken) TakeRestPose();
             foreach (var (bone, position, rotation) in restPose)
             {
                 if (bone == null) continue;

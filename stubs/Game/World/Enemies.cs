@@ -18,7 +18,7 @@ public class EnemyType : ScriptableObject
 }
 
 // One hit taken through HitEnemyOnLocalClient.
-public sealed record EnemyHit(int Force, Vector3 HitDirection, PlayerControllerB PlayerWhoHit, bool PlayHitSFX, int HitId);
+public sealed record EnemyHit(int Force);
 
 public class EnemyAI : NetworkBehaviour
 {
@@ -32,7 +32,7 @@ public class EnemyAI : NetworkBehaviour
     // A hit lowers its health by the force; at 0 it dies.
     public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
-        Hits.Add(new EnemyHit(force, hitDirection, playerWhoHit, playHitSFX, hitID));
+        Hits.Add(new EnemyHit(force));
         if (isEnemyDead) return;
         enemyHP -= force;
         if (enemyHP <= 0) isEnemyDead = true;

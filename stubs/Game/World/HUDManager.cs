@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 // One tip shown through DisplayTip.
-public sealed record HudTip(string Header, string Body, bool IsWarning);
+public sealed record HudTip(string Body, bool IsWarning);
 
 public class HUDManager : MonoBehaviour
 {
@@ -31,15 +31,11 @@ public class HUDManager : MonoBehaviour
         }
     }
 
-    private readonly HashSet<string> savedTips = new HashSet<string>();
-
     private void Awake() => Instance = this;
 
-    // With useSave a tip is shown once per prefsKey.
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
     {
-        if (useSave && !savedTips.Add(prefsKey)) return;
-        Tips.Add(new HudTip(headerText, bodyText, isWarning));
+        Tips.Add(new HudTip(bodyText, isWarning));
     }
 
     // Writes the lines top down; holding an item, the first line is its drop hint.

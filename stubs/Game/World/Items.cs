@@ -1,6 +1,5 @@
 // Stand-in for the game's items that src/ reads: the spray paint can (its sounds) and the
-// walkie-talkie's one-shot transmission (kept readable).
-using System.Collections.Generic;
+// walkie-talkie's one-shot transmission (no walkie-talkie plays it here).
 using UnityEngine;
 
 public class SprayPaintItem : GrabbableObject
@@ -9,16 +8,7 @@ public class SprayPaintItem : GrabbableObject
     public AudioClip[] sprayCanShakeSFX;
 }
 
-// One sound sent over the walkie-talkies.
-public sealed record WalkieTransmission(AudioSource Source, AudioClip Clip, float Volume);
-
 public class WalkieTalkie : GrabbableObject
 {
-    // Every one-shot sent, oldest first (no walkie-talkie plays them here).
-    public static readonly List<WalkieTransmission> Transmissions = new List<WalkieTransmission>();
-
-    public static void TransmitOneShotAudio(AudioSource audioSource, AudioClip clip, float vol = 1f)
-    {
-        Transmissions.Add(new WalkieTransmission(audioSource, clip, vol));
-    }
+    public static void TransmitOneShotAudio(AudioSource audioSource, AudioClip clip, float vol = 1f) { }
 }

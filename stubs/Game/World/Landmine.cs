@@ -5,9 +5,8 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-// One explosion; Effect is the effect object made (null without one).
-public sealed record Explosion(Vector3 Position, bool SpawnEffect, float KillRange, float DamageRange, int NonLethalDamage,
-    float PhysicsForce, GameObject OverridePrefab, bool GoThroughCar, GameObject Effect);
+// One explosion.
+public sealed record Explosion(Vector3 Position);
 
 public class Landmine : NetworkBehaviour
 {
@@ -17,18 +16,16 @@ public class Landmine : NetworkBehaviour
     public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1f, float damageRange = 1f,
         int nonLethalDamage = 50, float physicsForce = 0f, GameObject overridePrefab = null, bool goThroughCar = false)
     {
-        GameObject effect = null;
         if (spawnExplosionEffect)
         {
-            effect = overridePrefab != null
+            GameObject effect = overridePrefab != null
                 ? Instantiate(overridePrefab, explosionPosition, Quaternion.Euler(-90f, 0f, 0f))
                 : new GameObject("Explosion");
             effect.transform.position = explosionPosition;
             effect.SetActive(true);
             Destroy(effect, 5f);
         }
-        Explosions.Add(new Explosion(explosionPosition, spawnExplosionEffect, killRange, damageRange, nonLethalDamage,
-            physicsForce, overridePrefab, goThroughCar, effect));
+        Explosions.Add(new Explosion(explosionPosition));
 
         StartOfRound round = StartOfRound.Instance;
         if (round == null || round.allPlayerScripts == null) return;

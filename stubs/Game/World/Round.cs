@@ -25,45 +25,32 @@ public class StartOfRound : NetworkBehaviour
 
     private void Awake() => Instance = this;
 
-    // The game's start; src adds a Harmony postfix. Here: the players go under the container.
+    // The game's start; src adds a Harmony postfix. The stand-in round has set up all it needs.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start()
-    {
-        foreach (PlayerControllerB player in allPlayerScripts)
-        {
-            if (player != null && playersContainer != null && player.transform.parent == null)
-                player.transform.SetParent(playersContainer, true);
-        }
-    }
+    private void Start() { }
 
     public void SendChangedWeightEvent() { }
 }
-
-// One noise made through RoundManager.PlayAudibleNoise.
-public sealed record AudibleNoise(Vector3 Position, float Range, float Loudness, int TimesPlayed, bool InElevator, int NoiseId, float Time);
 
 public class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance;
 
-    // Every noise made this round, oldest first.
-    public readonly List<AudibleNoise> Noises = new List<AudibleNoise>();
-    // Items despawned by DespawnPropsAtEndOfRound, by name.
-    public readonly List<string> DespawnedProps = new List<string>();
+    // Where every noise was made this round, oldest first.
+    public readonly List<Vector3> Noises = new List<Vector3>();
 
     private void Awake() => Instance = this;
 
     // End of the day (src patches it with a prefix): on the server, items lying outside the
-    // ship are despawned; held items and items in the ship stay unless despawnAllItems.
+    // ship are despawned; held items stay unless despawnAllItems.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DespawnPropsAtEndOfRound(bool despawnAllItems = false)
     {
         if (!IsServer) return;
         foreach (GrabbableObject item in FindObjectsOfType<GrabbableObject>())
         {
-            if (!despawnAllItems && (item.isHeld || item.isInShipRoom)) continue;
+            if (!despawnAllItems && item.isHeld) continue;
             if (item.isHeld && item.playerHeldBy != null) item.playerHeldBy.DropAllHeldItems();
-            DespawnedProps.Add(item.gameObject.name);
             NetworkObject net = item.GetComponent<NetworkObject>();
             if (net != null && net.IsSpawned) net.Despawn();
             else Destroy(item.gameObject);
@@ -73,7 +60,7 @@ public class RoundManager : NetworkBehaviour
     // Enemies would hear this; here the noise is kept in Noises.
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)
     {
-        Noises.Add(new AudibleNoise(noisePosition, noiseRange, noiseLoudness, timesPlayedInSameSpot, noiseIsInsideClosedShip, noiseID, UnityEngine.Time.time));
+        Noises.Add(noisePosition);
     }
 }
 

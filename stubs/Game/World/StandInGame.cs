@@ -13,8 +13,11 @@ using UnityEngine.UI;
 public static class StandInGame
 {
     public const int PlayerCount = 4;
+    public const int PlayersLayer = 3;
+    public const int PropsLayer = 6;
     public const int RoomLayer = 8;
     public const int EnemiesLayer = 19;
+    public const int RagdollLayer = 20;
 
     // The game's effects mixer group (the Cruiser's sounds go through it).
     public static AudioMixerGroup SfxMixer { get; private set; }
@@ -95,16 +98,14 @@ public static class StandInGame
         GameNetworkManager.Instance = null;
         IngamePlayerSettings.Instance = null;
         Landmine.Explosions.Clear();
-        WalkieTalkie.Transmissions.Clear();
     }
 
     // An enemy of the given size at a spot, its collider on the enemies layer, spawned.
-    public static T SpawnEnemy<T>(EnemySize size, Vector3 position, int hp = 3) where T : EnemyAI
+    public static T SpawnEnemy<T>(EnemySize size, Vector3 position) where T : EnemyAI
     {
         GameObject go = NetworkedObject(typeof(T).Name);
         go.transform.position = position;
         T enemy = go.AddComponent<T>();
-        enemy.enemyHP = hp;
         enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
         enemy.enemyType.name = typeof(T).Name;
         enemy.enemyType.EnemySize = size;
@@ -227,9 +228,7 @@ public static class StandInGame
         Item spray = ScriptableObject.CreateInstance<Item>();
         spray.name = spray.itemName = "Spray paint";
         spray.itemIcon = Icon("SprayPaintIcon");
-        bool wasLoading = Object.AssetLoading;
-        Object.AssetLoading = true;
-        try
+        spray.spawnPrefab = Object.AsAsset(() =>
         {
             var prefab = new GameObject("SprayPaintItem");
             prefab.AddComponent<NetworkObject>();
@@ -237,9 +236,8 @@ public static class StandInGame
             can.itemProperties = spray;
             can.spraySFX = Clip("SprayPaint");
             can.sprayCanShakeSFX = Clips("SprayCanShake", 2);
-            spray.spawnPrefab = prefab;
-        }
-        finally { Object.AssetLoading = wasLoading; }
+            return prefab;
+        });
         list.itemsList.Add(spray);
         return list;
     }
@@ -247,9 +245,7 @@ public static class StandInGame
     // The Cruiser prefab as an asset (never in the scene): the parts src/Borrowed.cs copies.
     private static GameObject BuildCruiser()
     {
-        bool wasLoading = Object.AssetLoading;
-        Object.AssetLoading = true;
-        try
+        return Object.AsAsset(() =>
         {
             var root = new GameObject("CompanyCruiser") { layer = 30 };
             root.AddComponent<NetworkObject>();
@@ -307,8 +303,7 @@ public static class StandInGame
             boom.outputAudioMixerGroup = SfxMixer;
             cruiser.truckDestroyedExplosion = explosion;
             return root;
-        }
-        finally { Object.AssetLoading = wasLoading; }
+        });
     }
 
     private static GameObject Child(Transform parent, string name)

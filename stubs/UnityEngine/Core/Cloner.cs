@@ -1,4 +1,4 @@
-// Stands in for Unity's Instantiate: clones a GameObject hierarchy (or a lone asset object) the way Unity's serializer does.
+// Stands in for Unity's Instantiate: clones a GameObject hierarchy the way Unity's serializer does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,27 +17,15 @@ namespace UnityEngine
         };
         private static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
 
-        internal static T Instantiate<T>(T original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
-            where T : Object
+        internal static GameObject Instantiate(GameObject source, Transform parent, Vector3? position, Quaternion? rotation)
         {
-            if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (source == null) throw new ArgumentException("The Object you want to instantiate is null.");
             bool asset = Object.AssetLoading;
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                // A lone object (ScriptableObject, Material, ...): fresh instance with its serialized fields copied.
-                var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                copy.isAsset = asset;
-                CopyFields(original, copy, new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance));
-                copy.name = original.name + "(Clone)";
-                return (T)copy;
-            }
-
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             GameObject clone = Build(source, map, asset);
             foreach (var pair in map)
                 if (pair.Key is Component from && !(pair.Key is Transform && !(pair.Key is RectTransform)))
-                    CopyFields(from, (Component)pair.Value, map);
+                    CopyInto(from, pair.Value, map, 0);
             clone.name = source.name + "(Clone)";
 
             // Place the root: given pose, or the original's world pose, or its local pose under the new parent.
@@ -48,11 +36,10 @@ namespace UnityEngine
                 parent.children.Add(ct);
             }
             if (position.HasValue) { ct.position = position.Value; ct.rotation = rotation.Value; }
-            else if (parent == null || worldPositionStays)
+            else if (parent == null)
             {
                 ct.position = st.position;
                 ct.rotation = st.rotation;
-                if (parent != null) ct.localScaleField = Div(st.lossyScale, parent.lossyScale);
             }
 
             if (!asset)
@@ -62,11 +49,8 @@ namespace UnityEngine
                 Lifecycle.Scene.AddRange(all);
                 Lifecycle.Refresh(clone);
             }
-            return original is GameObject ? (T)(Object)clone : (T)map[original];
+            return clone;
         }
-
-        private static Vector3 Div(Vector3 a, Vector3 b) =>
-            new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
 
         // Creates the clone objects (no messages yet), recording original -> clone for every GameObject and component.
         private static GameObject Build(GameObject src, Dictionary<Object, Object> map, bool asset)
@@ -76,7 +60,7 @@ namespace UnityEngine
             tr.localPositionField = st.localPositionField;
             tr.localRotationField = st.localRotationField;
             tr.localScaleField = st.localScaleField;
-            var go = new GameObject(src.name, tr, asset) { layer = src.layer, tag = src.tag };
+            var go = new GameObject(src.name, tr, asset) { layer = src.layer };
             go.activeSelfField = src.activeSelfField;
             map[src] = go;
             map[st] = tr;
@@ -107,16 +91,10 @@ namespace UnityEngine
             for (Type t = type; t != null && t != typeof(object) && !coreTypes.Contains(t); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(flags))
                 {
-                    if (f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0) continue;
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                     if (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) list.Add(f);
                 }
             return fieldCache[type] = list.ToArray();
-        }
-
-        private static void CopyFields(object from, object to, Dictionary<Object, Object> map)
-        {
-            foreach (FieldInfo f in Serialized(from.GetType()))
-                if (TryCopy(f.GetValue(from), f.FieldType, map, 0, out object v)) f.SetValue(to, v);
         }
 
         // Copies one serialized value: engine objects remapped into the clone, arrays/lists/[Serializable] classes copied,
@@ -158,17 +136,10 @@ namespace UnityEngine
                 result = list;
                 return true;
             }
-            if (type.IsValueType)
-            {
-                // Engine structs (vectors, colours, ...) are plain values; user [Serializable] structs are copied field by field.
-                if (value == null || type.Namespace == "UnityEngine" || !type.IsDefined(typeof(SerializableAttribute), false)) return true;
-                object boxed = value;
-                CopyInto(value, boxed, map, depth);
-                result = boxed;
-                return true;
-            }
+            // Structs (vectors, colours, ...) are plain values: nothing here serializes a struct of its own.
+            if (type.IsValueType) return true;
             // Reference types: only user [Serializable] classes (not System collections, delegates, interfaces).
-            if (type.IsInterface || type.IsAbstract && !typeof(Events.UnityEventBase).IsAssignableFrom(type) || typeof(Delegate).IsAssignableFrom(type)
+            if (type.IsInterface || type.IsAbstract || typeof(Delegate).IsAssignableFrom(type)
                 || type.Assembly == typeof(object).Assembly || !type.IsDefined(typeof(SerializableAttribute), false))
                 return false;
             if (value == null) return true;

@@ -1,4 +1,4 @@
-// Stands in for UnityEngine.Events: UnityAction delegates and UnityEvent / UnityEvent<T0> with runtime listeners.
+// Stands in for UnityEngine.Events: UnityAction<T0> delegates and UnityEvent<T0> with runtime listeners.
 using System;
 using System.Collections.Generic;
 
@@ -8,16 +8,10 @@ namespace UnityEngine.Events
 
     // Runtime listeners are not serialized, so a cloned event starts with none (as in Unity).
     [Serializable]
-    public abstract partial class UnityEventBase
+    public partial class UnityEvent<T0>
     {
-        [NonSerialized] private protected List<Delegate> listeners = new List<Delegate>();
-        private protected void Add(Delegate d) { if (d != null) listeners.Add(d); }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0> call) => Add(call);
-        public void Invoke(T0 arg0) { foreach (Delegate d in listeners.ToArray()) ((UnityAction<T0>)d)(arg0); }
+        [NonSerialized] private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) { if (call != null) listeners.Add(call); }
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in listeners.ToArray()) call(arg0); }
     }
 }

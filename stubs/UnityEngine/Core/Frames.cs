@@ -25,8 +25,6 @@ namespace UnityEngine
         // Destroys every scene object (no messages), clears coroutines and pending destroys, resets Time and Random.
         public static void Reset()
         {
-            foreach (GameObject go in Lifecycle.Scene.ToArray())
-                if (go.transform.parentField is null) Lifecycle.DestroyNow(go, false);
             foreach (GameObject go in Lifecycle.Scene.ToArray()) Lifecycle.DestroyNow(go, false);
             Lifecycle.Scene.Clear();
             coroutines.Clear();
@@ -50,9 +48,8 @@ namespace UnityEngine
                 foreach (Component c in Tickable()) Tick(c, "FixedUpdate");
                 Physics.RunFixedStep(Step);
                 foreach (Component c in Tickable()) Tick(c, "Update");
-                ResumeCoroutines(false);
+                ResumeCoroutines();
                 foreach (Component c in Tickable()) Tick(c, "LateUpdate");
-                ResumeCoroutines(true);
             }
             finally
             {
@@ -83,7 +80,6 @@ namespace UnityEngine
         }
         private static void Tick(Component c, string message)
         {
-            if (!CanTick(c)) return;
             EnsureStarted(c);
             if (CanTick(c)) Lifecycle.Call(c, message);
         }
@@ -116,48 +112,27 @@ namespace UnityEngine
             foreach (Coroutine co in coroutines.ToArray()) if (ReferenceEquals(co.owner, owner)) StopCoroutine(co);
         }
 
-        private static void ResumeCoroutines(bool endOfFrame)
+        private static void ResumeCoroutines()
         {
             foreach (Coroutine co in coroutines.ToArray())
             {
                 if (co.done) continue;
                 if (co.owner.destroyed || !co.owner.gameObjectField.live) { StopCoroutine(co); continue; }
-                if (co.endOfFrame != endOfFrame || co.lastStepFrame == Time.frameCount && !endOfFrame) continue;
-                if (co.waitFor != null && !co.waitFor.done) continue;
-                if (Time.time + 1e-5f < co.waitUntil) continue;
+                if (co.lastStepFrame == Time.frameCount || Time.time + 1e-5f < co.waitUntil) continue;
                 Advance(co);
             }
         }
 
-        // Steps the routine until it yields something to wait for, or ends.
+        // Steps the routine to its next yield: WaitForSeconds waits that long, anything else (null) a frame.
         private static void Advance(Coroutine co)
         {
             co.lastStepFrame = Time.frameCount;
-            co.waitFor = null;
-            co.waitUntil = 0f;
-            co.endOfFrame = false;
-            while (!co.done)
-            {
-                IEnumerator top = co.stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Report(e, $"coroutine of {co.owner}"); StopCoroutine(co); return; }
-                if (co.done) return;   // stopped from inside
-                if (!more)
-                {
-                    co.stack.Pop();
-                    if (co.stack.Count == 0) { co.done = true; coroutines.Remove(co); return; }
-                    continue;
-                }
-                switch (top.Current)
-                {
-                    case WaitForSeconds w: co.waitUntil = Time.time + w.seconds; return;
-                    case WaitForEndOfFrame _: co.endOfFrame = true; return;
-                    case Coroutine other: if (other.done) continue; co.waitFor = other; return;
-                    case IEnumerator nested: co.stack.Push(nested); continue;
-                    default: return;   // null or anything else: next frame
-                }
-            }
+            bool more;
+            try { more = co.routine.MoveNext(); }
+            catch (Exception e) { Report(e, $"coroutine of {co.owner}"); StopCoroutine(co); return; }
+            if (co.done) return;   // stopped from inside
+            if (!more) { StopCoroutine(co); return; }
+            co.waitUntil = co.routine.Current is WaitForSeconds w ? Time.time + w.seconds : 0f;
         }
     }
 
@@ -175,12 +150,11 @@ namespace UnityEngine
     public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal bool done, endOfFrame;
+        internal readonly IEnumerator routine;
+        internal bool done;
         internal float waitUntil;
-        internal Coroutine waitFor;
         internal int lastStepFrame;
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; }
     }
 
     public sealed partial class WaitForSeconds : YieldInstruction
@@ -188,8 +162,6 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-
-    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
 
     public static partial class Physics
     {

@@ -12,7 +12,6 @@ namespace UnityEngine
         internal bool activeSelfField = true;
         internal bool live;   // last known activeInHierarchy (scene objects), drives Awake/OnEnable/OnDisable
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -42,7 +41,6 @@ namespace UnityEngine
 
         public Transform transform => transformField;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfField;
         public bool activeInHierarchy
         {
@@ -63,17 +61,8 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
-            if (type == typeof(Transform)) return transformField;
-            if (type == typeof(RectTransform))
-            {
-                if (transformField is RectTransform r) return r;
-                var rt = new RectTransform();
-                transformField.MoveInto(rt);
-                components.Remove(transformField);
-                transformField.destroyed = true;
-                Attach(rt);
-                return rt;
-            }
+            // A RectTransform comes only with new GameObject(name, typeof(RectTransform)).
+            if (typeof(Transform).IsAssignableFrom(type)) return transformField;
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (live) { Lifecycle.Awake(c); Lifecycle.Enable(c); }

@@ -17,6 +17,15 @@ namespace UnityEngine
         // Set by the AssetBundle stand-in while it builds assets: objects made then are assets, not scene objects.
         internal static bool AssetLoading;
 
+        // Runs make with everything it creates an asset (never in the scene).
+        internal static T AsAsset<T>(Func<T> make)
+        {
+            bool was = AssetLoading;
+            AssetLoading = true;
+            try { return make(); }
+            finally { AssetLoading = was; }
+        }
+
         public string name
         {
             get => this is Component c ? (c.gameObject != null ? c.gameObject.name : "") : objectName;
@@ -51,22 +60,21 @@ namespace UnityEngine
             return true;
         }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            Cloner.Instantiate(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            Cloner.Instantiate(original, null, true, position, rotation);
+        // GameObjects only; under a parent the clone keeps the original's local pose (src never asks
+        // for worldPositionStays).
+        public static GameObject Instantiate(GameObject original, Transform parent) => Instantiate(original, parent, false);
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays) =>
+            Cloner.Instantiate(original, parent, null, null);
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
+            Cloner.Instantiate(original, null, position, rotation);
 
         // Scene objects only, on active GameObjects (disabled components included), like Unity's default.
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
+        public static T FindObjectOfType<T>() where T : Object
         {
-            foreach (T t in Lifecycle.FindInScene<T>(includeInactive)) return t;
+            foreach (T t in Lifecycle.FindInScene<T>()) return t;
             return null;
         }
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-            new List<T>(Lifecycle.FindInScene<T>(includeInactive)).ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => new List<T>(Lifecycle.FindInScene<T>()).ToArray();
 
         // Calls `message` on every MonoBehaviour of an active scene object that defines it (enabled or not, as Unity does for
         // collision messages). Used by the physics stand-in for OnCollisionEnter(Collision).
@@ -91,31 +99,26 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed partial class SerializeField : Attribute { }
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
-    [AttributeUsage(AttributeTargets.Method)]
-    public partial class RuntimeInitializeOnLoadMethodAttribute : Attribute
-    {
-        public RuntimeInitializeLoadType loadType { get; }
-        public RuntimeInitializeOnLoadMethodAttribute() { loadType = RuntimeInitializeLoadType.AfterSceneLoad; }
-    }
+    [AttributeUsage(AttributeTargets.Method)] public partial class RuntimeInitializeOnLoadMethodAttribute : Attribute { }
 
     // Lifecycle plumbing shared by GameObject, Frames and the cloner.
     internal static class Lifecycle
     {
-        private static readonly Dictionary<(Type, string, int), MethodInfo> methods = new Dictionary<(Type, string, int), MethodInfo>();
+        private static readonly Dictionary<(Type, string, int), (MethodInfo, bool)> methods = new Dictionary<(Type, string, int), (MethodInfo, bool)>();
         internal static readonly List<GameObject> Scene = new List<GameObject>();
 
         // Finds a message method by name, public or private, searching base classes; argCount -1 means 0 or 1 parameters.
-        internal static MethodInfo Find(Type type, string name, int argCount)
+        // Also tells whether it takes the argument.
+        private static (MethodInfo, bool) Find(Type type, string name, int argCount)
         {
             var key = (type, name, argCount);
-            if (methods.TryGetValue(key, out MethodInfo found)) return found;
+            if (methods.TryGetValue(key, out var found)) return found;
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            for (Type t = type; t != null && found == null; t = t.BaseType)
+            for (Type t = type; t != null && found.Item1 == null; t = t.BaseType)
                 foreach (MethodInfo m in t.GetMethods(flags))
                 {
                     int n = m.GetParameters().Length;
-                    if (m.Name == name && !m.IsAbstract && (n == argCount || (argCount < 0 && n <= 1))) { found = m; break; }
+                    if (m.Name == name && !m.IsAbstract && (n == argCount || (argCount < 0 && n <= 1))) { found = (m, n == 1); break; }
                 }
             methods[key] = found;
             return found;
@@ -124,11 +127,11 @@ namespace UnityEngine
         // Calls a message; exceptions are logged and recorded (Frames.Errors) and the engine carries on, as Unity does.
         internal static object Call(Object target, string message, object arg = null, bool withArg = false)
         {
-            MethodInfo m = withArg || arg != null ? Find(target.GetType(), message, -1) : Find(target.GetType(), message, 0);
+            (MethodInfo m, bool takesArg) = Find(target.GetType(), message, withArg ? -1 : 0);
             if (m == null) return null;
             try
             {
-                return m.Invoke(target, m.GetParameters().Length == 1 ? new[] { arg } : null);
+                return m.Invoke(target, takesArg ? new[] { arg } : null);
             }
             catch (TargetInvocationException e)
             {
@@ -237,11 +240,11 @@ namespace UnityEngine
             foreach (Transform child in go.transform.children) Subtree(child.gameObject, into);
         }
 
-        internal static IEnumerable<T> FindInScene<T>(bool includeInactive) where T : Object
+        internal static IEnumerable<T> FindInScene<T>() where T : Object
         {
             foreach (GameObject go in Scene.ToArray())
             {
-                if (go.destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (go.destroyed || !go.activeInHierarchy) continue;
                 if (go is T g) { yield return g; continue; }
                 foreach (Component c in go.components.ToArray())
                     if (!c.destroyed && c is T t) yield return t;

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public partial class Transform : Component, IEnumerable
     {
         internal Transform parentField;
@@ -32,21 +30,16 @@ namespace UnityEngine
             get => parentField is null ? localRotationField : parentField.rotation * localRotationField;
             set => localRotationField = Quaternion.Normalize(parentField is null ? value : Quaternion.Inverse(parentField.rotation) * value);
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         // Component-wise product of the scales up the chain (exact without rotated non-uniform parents).
         public Vector3 lossyScale => parentField is null ? localScaleField : Vector3.Scale(parentField.lossyScale, localScaleField);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = localRotationField * Quaternion.Euler(eulers);
-            else rotation = Quaternion.Euler(eulers) * rotation;
-        }
+        public void Rotate(Vector3 eulers) => localRotation = localRotationField * Quaternion.Euler(eulers);
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -63,13 +56,12 @@ namespace UnityEngine
         private static Vector3 DivScale(Vector3 v, Vector3 s) =>
             new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
 
-        public Transform parent { get => parentField; set => SetParent(value, true); }
+        public Transform parent => parentField;
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p is not null && p.destroyed) p = null;
             if (ReferenceEquals(p, parentField)) return;
-            for (Transform t = p; t is not null; t = t.parentField)
-                if (ReferenceEquals(t, this)) { Debug.LogError("SetParent would make a loop; ignored."); return; }
+            if (p is not null && p.IsChildOf(this)) { Debug.LogError("SetParent would make a loop; ignored."); return; }
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
             parentField?.children.Remove(this);
@@ -99,17 +91,12 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-        // Hands this transform's place in the hierarchy to a replacement (AddComponent<RectTransform>).
-        internal void MoveInto(Transform other)
+        // True for this transform itself and anything under it.
+        public bool IsChildOf(Transform parent)
         {
-            other.localPositionField = localPositionField;
-            other.localRotationField = localRotationField;
-            other.localScaleField = localScaleField;
-            other.parentField = parentField;
-            if (parentField is not null) parentField.children[parentField.children.IndexOf(this)] = other;
-            foreach (Transform c in children) { c.parentField = other; other.children.Add(c); }
-            children.Clear();
-            parentField = null;
+            for (Transform t = this; t is not null; t = t.parentField)
+                if (ReferenceEquals(t, parent)) return true;
+            return false;
         }
     }
 

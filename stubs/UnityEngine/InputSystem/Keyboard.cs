@@ -33,7 +33,7 @@ namespace UnityEngine.InputSystem
 
     public partial class Keyboard
     {
-        public static Keyboard current { get; set; }
+        public static Keyboard current { get; private set; }
 
         private readonly KeyControl[] keys;
 
@@ -74,10 +74,6 @@ namespace UnityEngine.InputSystem.Controls
             pressFrame = InputFrame.Next;
         }
 
-        internal void Release()
-        {
-            if (!isPressed) return;
-            isPressed = false;
-        }
+        internal void Release() => isPressed = false;
     }
 }

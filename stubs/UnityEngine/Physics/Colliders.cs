@@ -16,21 +16,7 @@ namespace UnityEngine
         public LayerMask excludeLayers { get => m_ExcludeLayers; set => m_ExcludeLayers = value; }
 
         // The nearest Rigidbody on this object or above it.
-        public virtual Rigidbody attachedRigidbody
-        {
-            get
-            {
-                for (Transform t = transform; t != null; t = t.parent)
-                {
-                    Rigidbody body = t.GetComponent<Rigidbody>();
-                    if (body != null) return body;
-                }
-                return null;
-            }
-        }
-
-        // Enabled and on an active object: seen by queries and the simulation.
-        internal bool Live => m_Enabled && gameObject != null && gameObject.activeInHierarchy;
+        public virtual Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
 
         // The box in local space of the transform; false if this collider has no shape.
         internal virtual bool LocalBox(out Vector3 center, out Vector3 size) { center = size = Vector3.zero; return false; }
@@ -39,14 +25,7 @@ namespace UnityEngine
         {
             box = default;
             if (!LocalBox(out Vector3 center, out Vector3 size)) return false;
-            Transform t = transform;
-            Quaternion r = t.rotation;
-            Vector3 s = t.lossyScale;
-            box.Center = t.TransformPoint(center);
-            box.X = r * Vector3.right;
-            box.Y = r * Vector3.up;
-            box.Z = r * Vector3.forward;
-            box.Half = new Vector3(Math.Abs(size.x * s.x), Math.Abs(size.y * s.y), Math.Abs(size.z * s.z)) * 0.5f;
+            box = OBox.Make(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale) * 0.5f, transform.rotation);
             return true;
         }
     }

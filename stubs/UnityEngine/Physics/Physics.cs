@@ -11,8 +11,7 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
         public const int AllLayers = -1;
 
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
+        public static Vector3 gravity { get; } = new Vector3(0f, -9.81f, 0f);
 
         private static HashSet<(int, int)> touching = new HashSet<(int, int)>();
         private const float ContactMargin = 0.02f;
@@ -20,10 +19,11 @@ namespace UnityEngine
 
         // ------------------------------------------------------------ queries
 
-        // Colliders a query sees: enabled, on active scene objects, in the mask, triggers as asked.
+        // Colliders a query sees: enabled, on active scene objects, in the mask, triggers unless ignored
+        // (UseGlobal: Unity's default, queries hit triggers).
         private static IEnumerable<(Collider, OBox)> Candidates(int layerMask, QueryTriggerInteraction triggers)
         {
-            bool withTriggers = triggers == QueryTriggerInteraction.Collide || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool withTriggers = triggers != QueryTriggerInteraction.Ignore;
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
@@ -114,16 +114,11 @@ namespace UnityEngine
             public Collider A, B;       // A is the body's collider; B the other one
             public Vector3 Normal;      // from B to A
             public Vector3 Point, RelativeVelocity;
-            public float Impulse, Separation;
+            public float Impulse;
         }
 
-        // Frames.Reset: a fresh world with default settings.
-        static partial void OnReset()
-        {
-            touching = new HashSet<(int, int)>();
-            gravity = new Vector3(0f, -9.81f, 0f);
-            queriesHitTriggers = true;
-        }
+        // Frames.Reset: a fresh world, nothing touching.
+        static partial void OnReset() => touching = new HashSet<(int, int)>();
 
         // Called by the frame loop every fixed step (after FixedUpdate).
         static partial void OnFixedStep(float dt)
@@ -163,8 +158,7 @@ namespace UnityEngine
                         }
                         Contact contact = Resolve(a, b, depth, n);
                         moved = true;
-                        if (!before && now.Add(key)) entered.Add(contact);
-                        now.Add(key);
+                        if (now.Add(key) && !before) entered.Add(contact);
                     }
                 }
                 if (!moved) break;
@@ -173,8 +167,8 @@ namespace UnityEngine
 
             foreach (Contact c in entered)
             {
-                Send(c.A, c.B, c.Normal, c.Point, c.RelativeVelocity, c.Impulse, c.Separation);
-                Send(c.B, c.A, -c.Normal, c.Point, -c.RelativeVelocity, c.Impulse, c.Separation);
+                Send(c.A, c.B, c.Normal, c.Point, c.RelativeVelocity, c.Impulse);
+                Send(c.B, c.A, -c.Normal, c.Point, -c.RelativeVelocity, c.Impulse);
             }
         }
 
@@ -192,15 +186,9 @@ namespace UnityEngine
             int la = a.Collider.gameObject.layer, lb = b.Collider.gameObject.layer;
             if ((a.Collider.excludeLayers & (1 << lb)) != 0 || (b.Collider.excludeLayers & (1 << la)) != 0) return false;
             // Nothing collides with its own body's hierarchy.
-            if (a.Body != null && Under(b.Collider.transform, a.Body.transform)) return false;
-            if (b.Body != null && Under(a.Collider.transform, b.Body.transform)) return false;
+            if (a.Body != null && b.Collider.transform.IsChildOf(a.Body.transform)) return false;
+            if (b.Body != null && a.Collider.transform.IsChildOf(b.Body.transform)) return false;
             return true;
-        }
-
-        private static bool Under(Transform t, Transform root)
-        {
-            for (; t != null; t = t.parent) if (t == root) return true;
-            return false;
         }
 
         // Pushes A (and B if it moves too) out along the normal, stops the closing speed, applies friction.
@@ -243,20 +231,19 @@ namespace UnityEngine
                     rb?.ApplyImpulse(-f, point, true);
                 }
             }
-            return new Contact { A = a.Collider, B = b.Collider, Normal = n, Point = point, RelativeVelocity = -rel, Impulse = j, Separation = -depth };
+            return new Contact { A = a.Collider, B = b.Collider, Normal = n, Point = point, RelativeVelocity = -rel, Impulse = j };
         }
 
         // OnCollisionEnter to the collider's object, and to its body's object if that is another one.
-        private static void Send(Collider self, Collider other, Vector3 normal, Vector3 point, Vector3 relativeVelocity, float impulse, float separation)
+        private static void Send(Collider self, Collider other, Vector3 normal, Vector3 point, Vector3 relativeVelocity, float impulse)
         {
             Collision collision = new Collision
             {
                 otherCollider = other,
                 relVelocity = relativeVelocity,
                 totalImpulse = normal * impulse,
-                contactPoints = new[] { new ContactPoint { contactPoint = point, contactNormal = normal, contactSeparation = separation, self = self, other = other } },
+                contactPoints = new[] { new ContactPoint { contactPoint = point, contactNormal = normal } },
             };
-            if (self == null) return;
             GameObject own = self.gameObject;
             Object.SendMessageToScripts(own, "OnCollisionEnter", collision);
             Rigidbody body = self.attachedRigidbody;

@@ -2,7 +2,7 @@
 // RaycastHit, and ContactPoint / Collision (what an OnCollisionEnter message carries).
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Force = 0, VelocityChange = 2, Acceleration = 5 }
 
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
@@ -25,8 +25,6 @@ namespace UnityEngine
     public partial struct ContactPoint
     {
         internal Vector3 contactPoint, contactNormal;
-        internal float contactSeparation;
-        internal Collider self, other;
         public Vector3 point => contactPoint;
         // Points away from the other collider, towards the one receiving the message.
         public Vector3 normal => contactNormal;

@@ -7,14 +7,12 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         [SerializeField] private float m_Mass = 1f;
-        [SerializeField] private float m_Drag;
         [SerializeField] private float m_AngularDrag = 0.05f;
-        [SerializeField] private bool m_UseGravity = true;
         [SerializeField] private bool m_IsKinematic;
 
         private Vector3 linear, angular;             // velocity of the centre of mass, angular velocity (rad/s)
-        private Vector3 force, accel, impulse, deltaV;   // pending linear pushes, by ForceMode
-        private Vector3 torque, angAccel, angImpulse, deltaW;
+        private Vector3 force, accel, deltaV;   // pending linear pushes, by ForceMode
+        private Vector3 torque, angAccel, deltaW;
         private float maxSpin = 7f;
         private bool customCenter;
         private Vector3 center;
@@ -59,7 +57,6 @@ namespace UnityEngine
             {
                 case ForceMode.Force: force += f; break;
                 case ForceMode.Acceleration: accel += f; break;
-                case ForceMode.Impulse: impulse += f; break;
                 default: deltaV += f; break;
             }
         }
@@ -71,7 +68,6 @@ namespace UnityEngine
             {
                 case ForceMode.Force: torque += t; break;
                 case ForceMode.Acceleration: angAccel += t; break;
-                case ForceMode.Impulse: angImpulse += t; break;
                 default: deltaW += t; break;
             }
         }
@@ -87,8 +83,8 @@ namespace UnityEngine
 
         private void ClearPending()
         {
-            force = accel = impulse = deltaV = Vector3.zero;
-            torque = angAccel = angImpulse = deltaW = Vector3.zero;
+            force = accel = deltaV = Vector3.zero;
+            torque = angAccel = deltaW = Vector3.zero;
         }
 
         private Vector3 ClampSpin(Vector3 w)
@@ -107,7 +103,7 @@ namespace UnityEngine
             bool any = false;
             foreach (Collider c in GetComponentsInChildren<Collider>())
             {
-                if (c.isTrigger || !c.Live || c.attachedRigidbody != this || !c.GetBox(out OBox box)) continue;
+                if (c.isTrigger || !c.enabled || c.attachedRigidbody != this || !c.GetBox(out OBox box)) continue;
                 for (int i = 0; i < 8; i++)
                 {
                     Vector3 p = toLocal * (box.Corner(i) - origin);
@@ -159,11 +155,9 @@ namespace UnityEngine
             movePending = turnPending = false;
 
             UpdateInertia();
-            Vector3 gravityPart = m_UseGravity ? gravity : Vector3.zero;
-            linear += (gravityPart + force / m_Mass + accel) * dt + impulse / m_Mass + deltaV;
-            angular += (InvInertia(torque) + angAccel) * dt + InvInertia(angImpulse) + deltaW;
+            linear += (gravity + force / m_Mass + accel) * dt + deltaV;
+            angular += (InvInertia(torque) + angAccel) * dt + deltaW;
             ClearPending();
-            if (m_Drag > 0f) linear *= 1f / (1f + m_Drag * dt);
             if (m_AngularDrag > 0f) angular *= 1f / (1f + m_AngularDrag * dt);
             angular = ClampSpin(angular);
 

@@ -2,7 +2,7 @@
 // hold what is set.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
 
     public partial class Canvas : Behaviour
     {
@@ -18,8 +18,8 @@ namespace UnityEngine.UI
         [SerializeField] private Color m_Color = new Color(1f, 1f, 1f, 1f);
         [SerializeField] private bool m_RaycastTarget = true;
 
-        public virtual Color color { get => m_Color; set => m_Color = value; }
-        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public Color color { get => m_Color; set => m_Color = value; }
+        public bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
     }
 
     public partial class Image : Graphic
