@@ -239,10 +239,10 @@ namespace LethalBikesAndCarts
                 if (entry.Value != parsedText)
                 {
                     parsedText = entry.Value;
-                    // Case is ignored, so "numpad8" gives Numpad8. An unknown name or None falls
-                    // back to the default key, and the warning is logged once per changed text
-                    // rather than every frame.
-                    if (!Enum.TryParse(parsedText.Trim(), true, out key) || key == Key.None)
+                    // Case is ignored, so "numpad8" gives Numpad8. An unknown name, a number or None
+                    // falls back to the default key, and the warning is logged once per changed
+                    // text rather than every frame.
+                    if (!Enum.TryParse(parsedText.Trim(), true, out key) || key == Key.None || !char.IsLetter(parsedText.Trim()[0]))
                     {
                         Plugin.Logger.LogWarning($"Unknown key '{parsedText}' for '{entry.Definition.Key}'; using {fallback}.");
                         key = fallback;

@@ -427,8 +427,8 @@ namespace LethalBikesAndCarts
         internal void KickEveryoneOnServer(bool thrown = false)
         {
             KickEveryoneClientRpc(thrown);
-            occupants[DriverSeat] = -1;
-            occupants[PassengerSeat] = -1;
+            FreeSeatOnServer(DriverSeat);
+            FreeSeatOnServer(PassengerSeat);
         }
 
         [ClientRpc]

@@ -160,6 +160,16 @@ public class DrivingTests
         Frames.Run(2);
         Assert.False(cart.HasDriver);
         Assert.True(cart.driverTrigger.interactable);
+
+        // Wrecked under another driver, the cart goes back to the server with everyone thrown off.
+        PlayerControllerB third = StartOfRound.Instance.allPlayerScripts[2];
+        third.isPlayerControlled = true;
+        typeof(RideVehicle).GetMethod("ClaimSeatServerRpc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cart, new object[] { 0, 2 });
+        Assert.True(cart.body.isKinematic);
+        typeof(RideVehicle).GetMethod("ImpactServerRpc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cart, new object[] { 99, 2 });
+        Assert.True(cart.IsBroken);
+        Assert.False(player.inVehicleAnimation);
+        Assert.False(cart.body.isKinematic);
         Assert.Empty(Frames.Errors);
     }
 }

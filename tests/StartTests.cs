@@ -61,7 +61,7 @@ public class StartTests
     [Fact]
     public void BadGearListsAndKeyNamesFallBackWithAWarning()
     {
-        Game.Start("[Controls]\nHorn = Trumpet\n");
+        Game.Start("[Controls]\nHorn = Trumpet\nShift up = 3\n");
         float[] defaults = { 40, 80, 120 };
         Assert.Same(defaults, PluginConfig.ParseFloats("40, x, 120", defaults));
         Assert.Same(defaults, PluginConfig.ParseFloats("40,80", defaults));
@@ -71,6 +71,9 @@ public class StartTests
         Assert.Equal("[H]", Plugin.BoundConfig.Horn.Label);
         Assert.Equal("[H]", Plugin.BoundConfig.Horn.Label);
         Assert.Single(BepInEx.Logging.ManualLogSource.Lines, line => line.Contains("Unknown key 'Trumpet'"));
+        // A number is no key name, though the dashboard writes Digit3 as [3].
+        Assert.Equal("[Up]", Plugin.BoundConfig.ShiftUp.Label);
+        Assert.True(Game.Logged("Unknown key '3'"));
     }
 
     [Fact]
