@@ -18,6 +18,10 @@ public class DrivingTests
     private static TextMeshProUGUI DashboardLine() =>
         HUDManager.Instance.controlTipLines[^1].transform.parent.Find("LethalBikesAndCartsDashboard").GetComponent<TextMeshProUGUI>();
 
+    // A server RPC as another player's client sends it.
+    private static void ServerRpc(RideVehicle v, string name, params object[] args) =>
+        typeof(RideVehicle).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(v, args);
+
     [Fact]
     public void DriveTheMotorbikeFromSittingDownToGettingOff()
     {
@@ -139,7 +143,7 @@ public class DrivingTests
         wall.size = new Vector3(0.6f, 4f, 0.6f);
 
         // The other player's claim reaches the server just before ours crosses it.
-        typeof(RideVehicle).GetMethod("ClaimSeatServerRpc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cart, new object[] { 0, 1 });
+        ServerRpc(cart, "ClaimSeatServerRpc", 0, 1);
         cart.driverTrigger.Interact(player.thisPlayerBody);
         Assert.Equal("That seat is taken.", Game.LastTip);
         Assert.False(player.inVehicleAnimation);
@@ -164,9 +168,9 @@ public class DrivingTests
         // Wrecked under another driver, the cart goes back to the server with everyone thrown off.
         PlayerControllerB third = StartOfRound.Instance.allPlayerScripts[2];
         third.isPlayerControlled = true;
-        typeof(RideVehicle).GetMethod("ClaimSeatServerRpc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cart, new object[] { 0, 2 });
+        ServerRpc(cart, "ClaimSeatServerRpc", 0, 2);
         Assert.True(cart.body.isKinematic);
-        typeof(RideVehicle).GetMethod("ImpactServerRpc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cart, new object[] { 99, 2 });
+        ServerRpc(cart, "ImpactServerRpc", 99, 2);
         Assert.True(cart.IsBroken);
         Assert.False(player.inVehicleAnimation);
         Assert.False(cart.body.isKinematic);
