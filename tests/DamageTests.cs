@@ -1,4 +1,4 @@
-// Issue 7: damage (crashes, landings, fire, the explosion; players and enemies in the way).
+// Damage (crashes, landings, fire, the explosion; players and enemies in the way).
 using System.Linq;
 using GameNetcodeStuff;
 using LethalBikesAndCarts;

@@ -1,4 +1,4 @@
-// Issue 8: the remote detonator: link, arm, stop, explode; its refusals and save data.
+// The remote detonator: link, arm, stop, explode; its refusals and save data.
 using System.Linq;
 using GameNetcodeStuff;
 using LethalBikesAndCarts;

@@ -1,4 +1,4 @@
-// Issue 5: driving: take a seat, throttle, brake, steer, gears, lights, horn, dashboard and screen, get off.
+// Driving: take a seat, throttle, brake, steer, gears, lights, horn, dashboard and screen, get off.
 using System.Reflection;
 using GameNetcodeStuff;
 using LethalBikesAndCarts;

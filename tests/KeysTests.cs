@@ -1,4 +1,4 @@
-// Issue 4: motorbike and golf cart keys: throw to summon, keys fly back, put away.
+// Motorbike and golf cart keys: throw to summon, keys fly back, put away.
 using GameNetcodeStuff;
 using LethalBikesAndCarts;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Issue 9: Paint can: choose a finish, paint a vehicle, its keys follow.
+// Paint can: choose a finish, paint a vehicle, its keys follow.
 using GameNetcodeStuff;
 using LethalBikesAndCarts;
 using UnityEngine;

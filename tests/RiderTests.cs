@@ -1,4 +1,4 @@
-// Issue 6: the golf cart's passenger seat with a two-handed item, and the rider's pose.
+// The golf cart's passenger seat with a two-handed item, and the rider's pose.
 using GameNetcodeStuff;
 using LethalBikesAndCarts;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Issue 11: end of the day, and the looks borrowed from the game.
+// End of the day, and the looks borrowed from the game.
 using System.Linq;
 using GameNetcodeStuff;
 using LethalBikesAndCarts;

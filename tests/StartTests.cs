@@ -1,4 +1,4 @@
-// Issue 3: the plugin's start, and the config rules it rests on.
+// The plugin's start, and the config rules it rests on.
 using System.IO;
 using System.Linq;
 using System.Reflection;

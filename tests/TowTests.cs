@@ -1,4 +1,4 @@
-// Issue 10: tow chains fitted to the golf cart, items hooked at the hitch and dragged along.
+// Tow chains fitted to the golf cart, items hooked at the hitch and dragged along.
 using System.Linq;
 using GameNetcodeStuff;
 using LethalBikesAndCarts;
