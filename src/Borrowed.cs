@@ -7,7 +7,6 @@
  * ship monitors is taken from the HUD tip line. ApplyToItems keeps running on each call until the
  * vanilla key item is found, then marks itself done.
  */
-using System;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Audio;

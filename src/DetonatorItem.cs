@@ -1,4 +1,3 @@
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 

@@ -5,7 +5,6 @@
  * Painting only asks the vehicle's server RPC to take the index, after checks on distance, state
  * and duplicates, with a one-second cooldown between requests.
  */
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 

@@ -9,7 +9,6 @@
  */
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
 
 namespace LethalBikesAndCarts
 {

@@ -7,7 +7,6 @@
  * the keys back to the thrower or hops them behind the vehicle. Paint, chains, wreck state and
  * link code share one save integer, and the static All list backs link-code lookup.
  */
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using GameNetcodeStuff;
