@@ -30,10 +30,10 @@ public class DetonatorItem : GrabbableObject
         linkedKind = linkCode == 0 ? -1 : ((saveData >> 16) & 3) - 1;
     }
 
-    private string LinkedNoun => linkedKind switch
+    private string LinkedNoun => (RideKind)linkedKind switch
     {
-        0 => "motorbike",
-        1 => "golf cart",
+        RideKind.Motorbike => "motorbike",
+        RideKind.GolfCart => "golf cart",
         _ => "vehicle"
     };
 
@@ -194,7 +194,7 @@ public class DetonatorItem : GrabbableObject
             Result.Wrecked => "Nothing left to blow up.",
             Result.NotOut => "Your " + LinkedNoun + " is not out. Throw its keys first.",
             Result.Busy => "Not right now.",
-            Result.Armed => $"Self-destruct in {5f:0} seconds! Click again to stop it.",
+            Result.Armed => $"Self-destruct in {RideVehicle.SelfDestructDelay:0} seconds! Click again to stop it.",
             Result.Stopped => "Self-destruct stopped.",
             Result.CannotLink => "That vehicle can't be linked.",
             _ => null,

@@ -52,7 +52,7 @@ internal static class ItemIcons
 
         Color colorOf(int submesh, Vector2 uv)
         {
-            if (submesh == paintSlot && paint != 0) return Paints.Sample(paint, uv);
+            if (submesh == paintSlot && paint != Paints.Factory) return Paints.Sample(paint, uv);
             return submesh < baseColors.Length ? baseColors[submesh] : Color.grey;
         }
 

@@ -455,12 +455,12 @@ namespace LethalBikesAndCarts
             bool busy = IsBusy;
             bool broken = IsBroken;
 
-            driverTrigger.interactable = !busy && !broken && occupants[0] < 0 && !carrying;
-            driverTrigger.disabledHoverTip = busy ? "" : broken ? "Wrecked" : occupants[0] >= 0 ? "(Taken)" : "Can't drive while carrying a two-handed item";
+            driverTrigger.interactable = !busy && !broken && occupants[DriverSeat] < 0 && !carrying;
+            driverTrigger.disabledHoverTip = busy ? "" : broken ? "Wrecked" : occupants[DriverSeat] >= 0 ? "(Taken)" : "Can't drive while carrying a two-handed item";
 
             if (passengerTrigger != null)
             {
-                passengerTrigger.interactable = !busy && !broken && occupants[1] < 0;
+                passengerTrigger.interactable = !busy && !broken && occupants[PassengerSeat] < 0;
                 passengerTrigger.disabledHoverTip = busy ? "" : broken ? "Wrecked" : "(Taken)";
             }
 
@@ -799,7 +799,7 @@ namespace LethalBikesAndCarts
                     else
                     {
                         // Plain rolling drag, firmer near a stop.
-                        float coast = Mathf.Abs(rollSpeed) < 2f ? brakeDeceleration * 0.6f + adverseSlope : (drivenNow ? CoastDeceleration : RiderlessDeceleration + adverseSlope);
+                        float coast = Mathf.Abs(rollSpeed) < AutoBrakeSpeed ? brakeDeceleration * 0.6f + adverseSlope : (drivenNow ? CoastDeceleration : RiderlessDeceleration + adverseSlope);
                         drive = -Mathf.Sign(rollSpeed) * Mathf.Min(coast, Mathf.Abs(rollSpeed) / dt);
                     }
                     body.AddForce(forward * (drive * scale), ForceMode.Acceleration);
@@ -1153,7 +1153,7 @@ namespace LethalBikesAndCarts
             else
             {
                 // The first 8 m/s of a landing is the suspension doing its job.
-                if (airTime > 0.25f) OnImpact(airDownSpeed - 8f, transform.position);
+                if (airTime > 0.25f) OnImpact(airDownSpeed - LandingCushion, transform.position);
                 airTime = 0f;
                 airDownSpeed = 0f;
             }
@@ -1197,7 +1197,7 @@ namespace LethalBikesAndCarts
             // A wall, a ramp, props or terrain. Against the ground the first
             // part of the hit is taken up by the suspension.
             float speed = collision.impulse.magnitude / body.mass;
-            OnImpact(normal.y > 0.7f ? speed - 8f : speed, impact);
+            OnImpact(normal.y > 0.7f ? speed - LandingCushion : speed, impact);
         }
 
         private void HitVehicle(RideVehicle other, Collision collision, Vector3 normal, Vector3 point)
@@ -1490,7 +1490,7 @@ namespace LethalBikesAndCarts
             ReleaseAllTowedOnServer();
             BreakClientRpc(selfDestruct);
             if (!selfDestruct) KickEveryoneOnServer(true);
-            StartCoroutine(ExplodeAfter(selfDestruct ? 0f : 3f));
+            StartCoroutine(ExplodeAfter(selfDestruct ? 0f : BreakDelay));
         }
 
         // Explodes after the delay, unless it already has.
@@ -1786,7 +1786,7 @@ namespace LethalBikesAndCarts
             NetworkManager nm = NetworkManager;
             if (nm == null || !nm.IsListening) return;
             if (!IsSpawned || IsBroken) return;
-            LightsClientRpc(Mathf.Clamp(mode, 0, LightsHigh));
+            LightsClientRpc(Mathf.Clamp(mode, LightsOff, LightsHigh));
         }
 
         [ClientRpc]

@@ -396,9 +396,9 @@ namespace LethalBikesAndCarts
             // The vehicle's yaw matches the flattened aim, so it faces away from the thrower.
             yaw = Quaternion.LookRotation(forward).eulerAngles.y;
             var rotation = Quaternion.Euler(0f, yaw, 0f);
-            // The round's collider mask with bit 30 cleared, used for the ground and sight casts
+            // The round's collider mask without the vehicle layer, used for the ground and sight casts
             // here.
-            int mask = round.collidersAndRoomMaskAndDefault & ~(1 << 30);
+            int mask = round.collidersAndRoomMaskAndDefault & ~(1 << RideVehicle.VehicleLayer);
 
             // How far away the aim points, along the view, where the first thing blocks it.
             float aimed = 6f;
@@ -636,7 +636,7 @@ namespace LethalBikesAndCarts
             }
             // Paint 0 and missing chains keep the prefab's look. Chains are applied only if this
             // vehicle can tow, but hasChains is kept either way.
-            if (paint != 0)
+            if (paint != Paints.Factory)
             {
                 vehicle.SetPaintClientRpc(paint, false);
             }
@@ -680,7 +680,7 @@ namespace LethalBikesAndCarts
             }
 
             // The thrower is gone or far away: hop the keys onto the floor behind the vehicle instead.
-            int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault & ~(1 << 30);
+            int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault & ~(1 << RideVehicle.VehicleLayer);
             // Aims half the vehicle's length plus 1.1 m behind its centre.
             var behind = vehicle.transform.position - vehicle.transform.forward * (vehicle.footprint.z + 1.1f);
 
@@ -794,7 +794,7 @@ namespace LethalBikesAndCarts
             {
                 Vector3 droppedAt = player.transform.position;
                 var round = StartOfRound.Instance;
-                int mask = round.collidersAndRoomMaskAndDefault & ~(1 << 30);
+                int mask = round.collidersAndRoomMaskAndDefault & ~(1 << RideVehicle.VehicleLayer);
                 // Searches for floor from 1 m above the player's feet to 3 m below.
                 if (Physics.Raycast(droppedAt + Vector3.up * 1f, Vector3.down, out var ground, 4f, mask, QueryTriggerInteraction.Ignore))
                 {
