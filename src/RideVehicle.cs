@@ -1069,7 +1069,7 @@ namespace LethalBikesAndCarts
             if (audioSource != null && Borrowed.SpraySound != null)
             {
                 audioSource.PlayOneShot(Borrowed.SpraySound);
-                WalkieTalkie.TransmitOneShotAudio(audioSource, Borrowed.SpraySound, StoreDuration);
+                WalkieTalkie.TransmitOneShotAudio(audioSource, Borrowed.SpraySound, 0.6f);
             }
             if (pulse == null && !IsBusy && model != null) pulse = StartCoroutine(PaintPulse());
         }
