@@ -117,16 +117,16 @@ namespace LethalBikesAndCarts
             if (rigs.TryGetValue(player, out var rig) && rig.Body != null) return rig;
 
             var animator = player.playerBodyAnimator;
-            var transformation = animator != null ? animator.transform : null;
-            if (transformation == null) return null;
+            var body = animator != null ? animator.transform : null;
+            if (body == null) return null;
             rig = new Rig()
             {
-                Body = transformation,
-                LowerBack = transformation.Find("spine/spine.001"),
-                LeftArm = FindLimb(transformation, "spine/spine.001/spine.002/spine.003/shoulder.L/arm.L_upper", "arm.L_lower", "hand.L"),
-                RightArm = FindLimb(transformation, "spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper", "arm.R_lower", "hand.R"),
-                LeftLeg = FindLimb(transformation, "spine/thigh.L", "shin.L", "foot.L"),
-                RightLeg = FindLimb(transformation, "spine/thigh.R", "shin.R", "foot.R")
+                Body = body,
+                LowerBack = body.Find("spine/spine.001"),
+                LeftArm = FindLimb(body, "spine/spine.001/spine.002/spine.003/shoulder.L/arm.L_upper", "arm.L_lower", "hand.L"),
+                RightArm = FindLimb(body, "spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper", "arm.R_lower", "hand.R"),
+                LeftLeg = FindLimb(body, "spine/thigh.L", "shin.L", "foot.L"),
+                RightLeg = FindLimb(body, "spine/thigh.R", "shin.R", "foot.R")
             };
 
             // The first-person arms.
@@ -166,7 +166,7 @@ namespace LethalBikesAndCarts
             float weight = Mathf.SmoothStep(0f, 1f, rig.Blend);
             var me = player.transform;
             var localPlayer = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-            var coaxingPlayer = player == localPlayer;
+            var isLocalPlayer = player == localPlayer;
 
             // Putting last frame's stretch back first keeps each limb root from creeping further
             // every frame.
@@ -177,19 +177,19 @@ namespace LethalBikesAndCarts
                 var lean = Quaternion.AngleAxis(vehicle.riderLean * weight, me.right);
 
                 // The local player's camera and first-person arms swing along with the body.
-                var weapon = rig.LowerBack.position;
+                var pivot = rig.LowerBack.position;
                 // The arms sit under spine.001 in the paths GetRig uses, so they lean with it; the
                 // legs hang off spine and stay put.
                 rig.LowerBack.rotation = lean * rig.LowerBack.rotation;
 
-                if (coaxingPlayer && player.cameraContainerTransform != null)
+                if (isLocalPlayer && player.cameraContainerTransform != null)
                 {
                     var camera = player.cameraContainerTransform;
                     // shift is how far the camera moves when it is turned about the lower back by
                     // the same lean. For example, a camera 0.6 straight above the pivot, leaned 30
                     // degrees, moves about 0.30 forward and 0.08 down. The first-person arms get
                     // the same offset but no rotation.
-                    var shift = weapon + lean * (camera.position - weapon) - camera.position;
+                    var shift = pivot + lean * (camera.position - pivot) - camera.position;
                     camera.position += shift;
                     if (rig.FirstPersonArms != null) rig.FirstPersonArms.position += shift;
                 }
@@ -203,7 +203,7 @@ namespace LethalBikesAndCarts
             // The first-person arms may stretch further than the body's, 0.3 against 0.08.
             Solve(rig.LeftArm, vehicle.leftGrip, armsPole, maxStretch: 0.08f, weight, useTargetRotation: true);
             Solve(rig.RightArm, vehicle.rightGrip, mirroredArmsPole, maxStretch: 0.08f, weight, useTargetRotation: true);
-            if (coaxingPlayer)
+            if (isLocalPlayer)
             {
                 Solve(rig.LeftArmFirstPerson, vehicle.leftGrip, armsPole, maxStretch: 0.3f, weight, useTargetRotation: true);
                 Solve(rig.RightArmFirstPerson, vehicle.rightGrip, mirroredArmsPole, maxStretch: 0.3f, weight, useTargetRotation: true);
@@ -321,12 +321,12 @@ namespace LethalBikesAndCarts
 
             // And then the upper bone is twisted about its own axis so the lower bone swings toward the target.
             var axis = (elbow - start).normalized;
-            var elbow2Wrist = Vector3.ProjectOnPlane(end.position - lower.position, axis);
-            var target2Wrist = Vector3.ProjectOnPlane(newTarget - elbow, axis);
+            var elbowToWrist = Vector3.ProjectOnPlane(end.position - lower.position, axis);
+            var elbowToTarget = Vector3.ProjectOnPlane(newTarget - elbow, axis);
             // Skipped when either vector lies along the bone, where the twist angle has no
             // meaning.
-            if (elbow2Wrist.sqrMagnitude > 1e-8f && target2Wrist.sqrMagnitude > 1e-8f)
-                upper.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(elbow2Wrist, target2Wrist, axis), axis) * upper.rotation;
+            if (elbowToWrist.sqrMagnitude > 1e-8f && elbowToTarget.sqrMagnitude > 1e-8f)
+                upper.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(elbowToWrist, elbowToTarget, axis), axis) * upper.rotation;
 
             // This runs after the upper bone is set, because turning the upper bone carried the
             // lower bone and the end with it.
@@ -340,10 +340,10 @@ namespace LethalBikesAndCarts
             // the stretch was already scaled by weight.
             if (weight < 1f)
             {
-                var done = (upper.rotation, lower.rotation, end.rotation);
-                upper.rotation = Quaternion.Slerp(upperRotation, done.Item1, weight);
-                lower.rotation = Quaternion.Slerp(lowerRotation, done.Item2, weight);
-                end.rotation = Quaternion.Slerp(endRotation, done.Item3, weight);
+                var solved = (Upper: upper.rotation, Lower: lower.rotation, End: end.rotation);
+                upper.rotation = Quaternion.Slerp(upperRotation, solved.Upper, weight);
+                lower.rotation = Quaternion.Slerp(lowerRotation, solved.Lower, weight);
+                end.rotation = Quaternion.Slerp(endRotation, solved.End, weight);
             }
         }
     }
