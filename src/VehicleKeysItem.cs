@@ -260,7 +260,7 @@ namespace LethalBikesAndCarts
             }
             else
             {
-                action = TryGetDeployed(out var v)
+                action = TryGetDeployed(out _)
                     ? "Put away " + VehicleNoun + " : [RMB]"
                     : "Throw to summon " + VehicleNoun + " : [RMB]";
             }
@@ -410,11 +410,11 @@ namespace LethalBikesAndCarts
             }
 
             // Start where the aim points, within the throw range, and step back toward the player until there is room.
-            var Foot = descriptor.footprint;
-            // Foot is the vehicle's half extents, so the nearest candidate is half its length plus
-            // 1.8 m. Example: Foot.z 1.2 gives near 3.0, and an aim hit at 12 m clamps to 9, so
+            var footprint = descriptor.footprint;
+            // The footprint is the vehicle's half extents, so the nearest candidate is half its length plus
+            // 1.8 m. Example: footprint.z 1.2 gives near 3.0, and an aim hit at 12 m clamps to 9, so
             // spots at 9, 8.5, ... 3.0 are tried, 13 in all.
-            float near = Foot.z + 1.8f;
+            float near = footprint.z + 1.8f;
             float distance = Mathf.Clamp(aimed, near, MaxThrowDistance);
 
             // The message always reflects the last check that failed, which belongs to the spot
@@ -446,8 +446,8 @@ namespace LethalBikesAndCarts
 
                 // Puts the box's bottom 0.25 m above the ground so the ground itself doesn't
                 // count, and checks players as well as scenery.
-                var center = ground.point + Vector3.up * (Foot.y + 0.25f);
-                if (Physics.CheckBox(center, Foot, rotation, round.collidersRoomMaskDefaultAndPlayers, QueryTriggerInteraction.Ignore))
+                var center = ground.point + Vector3.up * (footprint.y + 0.25f);
+                if (Physics.CheckBox(center, footprint, rotation, round.collidersRoomMaskDefaultAndPlayers, QueryTriggerInteraction.Ignore))
                 {
                     problem = "No room there. Find an open spot.";
                     continue;
@@ -549,11 +549,11 @@ namespace LethalBikesAndCarts
 
             // Fall progress, 0 at the start and 1 at landing.
             float a = Mathf.Clamp01(fallTime);
-            var floor = Vector3.Lerp(startFallingPosition, targetFloorPosition, a);
+            var position = Vector3.Lerp(startFallingPosition, targetFloorPosition, a);
             // 4h·a·(1−a) is zero at both ends and h at a = 0.5. Positions are local, because start
             // and target are stored in the parent's space.
-            floor.y += 4f * flightHeight * a * (1f - a);
-            transform.localPosition = floor;
+            position.y += 4f * flightHeight * a * (1f - a);
+            transform.localPosition = position;
 
             // When floorYRot is -1 the current yaw is kept; otherwise floorYRot plus floorYOffset
             // plus 90°.
@@ -704,11 +704,11 @@ namespace LethalBikesAndCarts
                 return;
             }
 
-            var floor = transform.parent;
+            var parent = transform.parent;
             // Both ends go into the parent's local space, because FallWithCurve writes
             // localPosition.
-            startFallingPosition = floor != null ? floor.InverseTransformPoint(transform.position) : transform.position;
-            targetFloorPosition = floor != null ? floor.InverseTransformPoint(target) : target;
+            startFallingPosition = parent != null ? parent.InverseTransformPoint(transform.position) : transform.position;
+            targetFloorPosition = parent != null ? parent.InverseTransformPoint(target) : target;
             // Arms Hop and restarts the fall at 0, so the next FallWithCurve picks the hop up
             // within the 2 s window.
             ArmFlight(Flight.Hop);
@@ -770,16 +770,16 @@ namespace LethalBikesAndCarts
 
             // Recomputed every frame so the keys follow a moving player.
             var target = HandPosition(player);
-            var floor = Vector3.Lerp(returnFrom, target, e);
-            floor.y += ReturnHeight * 4f * t * (1f - t); // a little arc over, so it doesn't skim the floor
-            transform.position = floor;
+            var position = Vector3.Lerp(returnFrom, target, e);
+            position.y += ReturnHeight * 4f * t * (1f - t); // a little arc over, so it doesn't skim the floor
+            transform.position = position;
             // Two full X-axis turns unwind to zero, with yaw held at its value when the return
             // began.
             transform.rotation = Quaternion.Euler((1f - t) * 720f, returnYaw, 0f);
 
             // Keep the fall target on the arc too, so the keys don't snap back when the return ends.
             var parent = transform.parent;
-            targetFloorPosition = parent != null ? parent.InverseTransformPoint(floor) : floor;
+            targetFloorPosition = parent != null ? parent.InverseTransformPoint(position) : position;
 
             if (t < 1f)
             {
@@ -852,9 +852,9 @@ namespace LethalBikesAndCarts
             // Restarts a plain fall from where the keys are. No trick is armed, so the base curve
             // carries them to the target.
             EndReturn();
-            var floor = transform.parent;
-            startFallingPosition = floor != null ? floor.InverseTransformPoint(transform.position) : transform.position;
-            targetFloorPosition = floor != null ? floor.InverseTransformPoint(target) : target;
+            var parent = transform.parent;
+            startFallingPosition = parent != null ? parent.InverseTransformPoint(transform.position) : transform.position;
+            targetFloorPosition = parent != null ? parent.InverseTransformPoint(target) : target;
             fallTime = 0f;
             hasHitGround = false;
             reachedFloorTarget = false;
@@ -975,14 +975,14 @@ namespace LethalBikesAndCarts
             // A wreck shows the burnt material on top of whatever swatch it wore.
             if (wrecked && mainObjectRenderer != null && paintSlot >= 0)
             {
-                var colour = Paints.Burnt();
+                var burnt = Paints.Burnt();
                 // sharedMaterials hands back a copy of the array, so the edited array must be
                 // assigned back for the change to show.
-                var mats = mainObjectRenderer.sharedMaterials;
-                if (colour != null && paintSlot < mats.Length)
+                var materials = mainObjectRenderer.sharedMaterials;
+                if (burnt != null && paintSlot < materials.Length)
                 {
-                    mats[paintSlot] = colour;
-                    mainObjectRenderer.sharedMaterials = mats;
+                    materials[paintSlot] = burnt;
+                    mainObjectRenderer.sharedMaterials = materials;
                 }
             }
         }
