@@ -893,10 +893,10 @@ namespace LethalBikesAndCarts
             if (syncTimer < interval) return;
 
             int gearNow = HasDriver ? gear : 0;
-            bool changedAlot = (body.position - lastSentPosition).sqrMagnitude > 0.0004f
+            bool changed = (body.position - lastSentPosition).sqrMagnitude > 0.0004f
                             || Quaternion.Angle(body.rotation, lastSentRotation) > 0.5f
                             || gearNow != lastSentGear;
-            if (!changedAlot && syncTimer < 2.0f) return;
+            if (!changed && syncTimer < 2.0f) return;
 
             syncTimer = 0f;
             lastSentPosition = body.position;
@@ -1379,11 +1379,11 @@ namespace LethalBikesAndCarts
 
             // Allow for the vehicle being shown a little behind where it is.
             Vector3 extra = IsOwner ? Vector3.zero : velocity * 0.1f;
-            Vector3 local2d = transform.InverseTransformPoint(local.transform.position - extra);
+            Vector3 relative = transform.InverseTransformPoint(local.transform.position - extra);
             var box = SweptBox(velocity, 0.45f);
-            if (Mathf.Abs(local2d.x) > box.halfWidth) return;
-            if (local2d.z > box.front || local2d.z < box.back) return;
-            if (local2d.y < -0.8f || local2d.y > footprint.y * 2f - 0.4f) return;
+            if (Mathf.Abs(relative.x) > box.halfWidth) return;
+            if (relative.z > box.front || relative.z < box.back) return;
+            if (relative.y < -0.8f || relative.y > footprint.y * 2f - 0.4f) return;
 
             // Push sideways around the vehicle when they are beside it rather than ahead.
             Vector3 to = Vector3.ProjectOnPlane(local.transform.position - (transform.position + extra), Vector3.up);
@@ -1526,8 +1526,8 @@ namespace LethalBikesAndCarts
             selfDestructArmed = false;
 
             Vector3 blast = transform.position + (transform.up * (footprint.y + 0.2f));
-            bool honk = kind == RideKind.GolfCart;
-            Landmine.SpawnExplosion(blast, true, honk ? 3.5f : 3f, honk ? 8f : 7f, 40, 120f, honk ? Borrowed.CruiserExplosion : null, true);
+            bool isCart = kind == RideKind.GolfCart;
+            Landmine.SpawnExplosion(blast, true, isCart ? 3.5f : 3f, isCart ? 8f : 7f, 40, 120f, isCart ? Borrowed.CruiserExplosion : null, true);
 
             PlayerControllerB local = LocalPlayer;
             if (localSeat >= 0 && local != null && !local.isPlayerDead) LocalExit();
@@ -1656,8 +1656,8 @@ namespace LethalBikesAndCarts
         {
             // The same Cruiser horn the game already ships with, set up in
             // code on a child object of its own.
-            AudioSource cruiser = Borrowed.Horn;
-            if (cruiser == null || cruiser.clip == null)
+            AudioSource cruiserHorn = Borrowed.Horn;
+            if (cruiserHorn == null || cruiserHorn.clip == null)
             {
                 Plugin.Logger.LogWarning("The Cruiser's horn was not found; the vehicles have no horn.");
                 return;
@@ -1668,17 +1668,17 @@ namespace LethalBikesAndCarts
             holder.transform.localPosition = new Vector3(0f, footprint.y, footprint.z * 0.8f);
 
             AudioSource source = holder.AddComponent<AudioSource>();
-            source.clip = cruiser.clip;
-            source.outputAudioMixerGroup = cruiser.outputAudioMixerGroup != null ? cruiser.outputAudioMixerGroup : Borrowed.EffectsMixer;
-            source.volume = Mathf.Max(cruiser.volume, 0.9f);
-            source.spatialBlend = cruiser.spatialBlend;
-            source.rolloffMode = cruiser.rolloffMode;
-            if (cruiser.rolloffMode == AudioRolloffMode.Custom) source.SetCustomCurve(AudioSourceCurveType.CustomRolloff, cruiser.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
-            source.minDistance = cruiser.minDistance;
-            source.maxDistance = cruiser.maxDistance;
-            source.dopplerLevel = cruiser.dopplerLevel;
-            source.spread = cruiser.spread;
-            source.priority = cruiser.priority;
+            source.clip = cruiserHorn.clip;
+            source.outputAudioMixerGroup = cruiserHorn.outputAudioMixerGroup != null ? cruiserHorn.outputAudioMixerGroup : Borrowed.EffectsMixer;
+            source.volume = Mathf.Max(cruiserHorn.volume, 0.9f);
+            source.spatialBlend = cruiserHorn.spatialBlend;
+            source.rolloffMode = cruiserHorn.rolloffMode;
+            if (cruiserHorn.rolloffMode == AudioRolloffMode.Custom) source.SetCustomCurve(AudioSourceCurveType.CustomRolloff, cruiserHorn.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
+            source.minDistance = cruiserHorn.minDistance;
+            source.maxDistance = cruiserHorn.maxDistance;
+            source.dopplerLevel = cruiserHorn.dopplerLevel;
+            source.spread = cruiserHorn.spread;
+            source.priority = cruiserHorn.priority;
             source.loop = true;
             source.playOnAwake = false;
             hornAudio = source;
@@ -1825,8 +1825,8 @@ namespace LethalBikesAndCarts
         {
             if (lightsBuilt) return;
             lightsBuilt = true;
-            (Light low, Light high) = Borrowed.HeadlightTemplates();
-            if (low == null && high == null)
+            (Light bright, Light dim) = Borrowed.HeadlightTemplates();
+            if (bright == null && dim == null)
             {
                 Plugin.Logger.LogWarning("The Cruiser's headlights were not found; vehicles have no lights.");
                 return;
@@ -1837,12 +1837,12 @@ namespace LethalBikesAndCarts
 
                 // Low beams dip further down than high beams.
                 Transform lowParent = BeamRoot(anchor, "LowBeams", 5f);
-                if (low != null) lowBeams.Add(CloneLight(low, lowParent, 1f, 1f, false));
-                if (high != null) lowBeams.Add(CloneLight(high, lowParent, 1f, 1f, true));
+                if (bright != null) lowBeams.Add(CloneLight(bright, lowParent, 1f, 1f, false));
+                if (dim != null) lowBeams.Add(CloneLight(dim, lowParent, 1f, 1f, true));
 
                 Transform highParent = BeamRoot(anchor, "HighBeams", 0.5f);
-                if (low != null) highBeams.Add(CloneLight(low, highParent, 1f, 1f, false));
-                if (high != null) highBeams.Add(CloneLight(high, highParent, 3f, 2.5f, true));
+                if (bright != null) highBeams.Add(CloneLight(bright, highParent, 1f, 1f, false));
+                if (dim != null) highBeams.Add(CloneLight(dim, highParent, 3f, 2.5f, true));
             }
         }
 
