@@ -261,20 +261,20 @@ namespace LethalBikesAndCarts
             AudioSource source = fire.GetComponentInChildren<AudioSource>(true);
             // The Cruiser's hood fire audio is only used to build a new source when the copied
             // object carries none of its own.
-            AudioSource template2 = FindCruiser()?.hoodFireAudio;
-            if (source == null && template2 != null && template2.clip != null)
+            AudioSource fireAudio = FindCruiser()?.hoodFireAudio;
+            if (source == null && fireAudio != null && fireAudio.clip != null)
             {
                 // The copy has no audio source; make one with the Cruiser's fire clip.
                 source = fire.AddComponent<AudioSource>();
-                source.clip = template2.clip;
-                source.volume = template2.volume;
+                source.clip = fireAudio.clip;
+                source.volume = fireAudio.volume;
                 // Fully 3D regardless of the template, so the sound fades with distance from the
                 // vehicle.
                 source.spatialBlend = 1f;
-                source.rolloffMode = template2.rolloffMode;
-                source.minDistance = template2.minDistance;
-                source.maxDistance = template2.maxDistance;
-                source.outputAudioMixerGroup = template2.outputAudioMixerGroup;
+                source.rolloffMode = fireAudio.rolloffMode;
+                source.minDistance = fireAudio.minDistance;
+                source.maxDistance = fireAudio.maxDistance;
+                source.outputAudioMixerGroup = fireAudio.outputAudioMixerGroup;
             }
             if (source != null)
             {

@@ -158,8 +158,8 @@ internal static class ItemIcons
             }
         }
 
-        var ss = new Color[Size * Size];
-        const float supersampling = Supersample * Supersample;
+        var downsampled = new Color[Size * Size];
+        const float samplesPerPixel = Supersample * Supersample;
         for (var y = 0; y < Size; y++)
         {
             for (var x = 0; x < Size; x++)
@@ -172,20 +172,20 @@ internal static class ItemIcons
                         sum += new Color(p.r * p.a, p.g * p.a, p.b * p.a, p.a);
                     }
 
-                var alpha = sum.a / supersampling;
-                ss[y * Size + x] = alpha > 0
+                var alpha = sum.a / samplesPerPixel;
+                downsampled[y * Size + x] = alpha > 0
                     ? new Color(Mathf.Clamp01(sum.r / sum.a), Mathf.Clamp01(sum.g / sum.a), Mathf.Clamp01(sum.b / sum.a), alpha)
                     : Color.clear;
             }
         }
 
-        var pre = new Color[ss.Length];
+        var withBacking = new Color[downsampled.Length];
         var backing = new Color(0.05f, 0.05f, 0.06f);
         for (var y = 0; y < Size; y++)
         {
             for (var x = 0; x < Size; x++)
             {
-                var current = ss[y * Size + x];
+                var current = downsampled[y * Size + x];
                 var coverage = 0f;
                 for (var dy = -3; dy <= 3 && coverage < 1f; dy++)
                 {
@@ -196,13 +196,13 @@ internal static class ItemIcons
                         var xx = x + dx;
                         if (xx < 0 || xx >= Size) continue;
                         if (dx * dx + dy * dy > 9) continue;
-                        coverage = Mathf.Max(coverage, ss[yy * Size + xx].a);
+                        coverage = Mathf.Max(coverage, downsampled[yy * Size + xx].a);
                     }
                 }
 
                 var outA = current.a + coverage * (1f - current.a);
                 var blend = outA > 0f ? (new Color(current.r, current.g, current.b) * current.a + backing * coverage * (1f - current.a)) / outA : Color.clear;
-                pre[y * Size + x] = new Color(blend.r, blend.g, blend.b, outA);
+                withBacking[y * Size + x] = new Color(blend.r, blend.g, blend.b, outA);
             }
         }
 
@@ -212,7 +212,7 @@ internal static class ItemIcons
             wrapMode = TextureWrapMode.Clamp,
             filterMode = FilterMode.Bilinear,
         };
-        texture.SetPixels(pre);
+        texture.SetPixels(withBacking);
         texture.Apply(false, true);
 
         var sprite = Sprite.Create(texture, new Rect(0, 0, Size, Size), new Vector2(0.5f, 0.5f), 100f);

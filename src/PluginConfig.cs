@@ -164,8 +164,8 @@ namespace LethalBikesAndCarts
                 // Looks up OrphanedEntries by reflection and reads it as a dictionary of
                 // definitions to raw text. If the property is absent or of another type, nothing
                 // happens.
-                PropertyInfo lines = typeof(ConfigFile).GetProperty("OrphanedEntries", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-                var orphans = lines?.GetValue(cfg) as Dictionary<ConfigDefinition, string>;
+                PropertyInfo property = typeof(ConfigFile).GetProperty("OrphanedEntries", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                var orphans = property?.GetValue(cfg) as Dictionary<ConfigDefinition, string>;
                 if (orphans != null && orphans.Count > 0)
                 {
                     orphans.Clear();
